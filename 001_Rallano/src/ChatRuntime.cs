@@ -144,3 +144,5 @@ internal static class ChatRuntime
         phase.Equals("Completed", StringComparison.OrdinalIgnoreCase)
         || phase.Equals("Done", StringComparison.OrdinalIgnoreCase);
 }
+
+internal enum ChatRuntimeKind { Idle, Working, NeedsAttention, Done, Failed, Queued, Paused }

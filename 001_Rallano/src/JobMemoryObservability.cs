@@ -50,3 +50,16 @@ static class JobMemoryObservability
             .Count();
     }
 }
+
+/// <summary>The memory context supplied to one job.</summary>
+internal sealed class JobMemoryContextView
+{
+    public string Status { get; init; } = "";
+    public long EstimatedTokens { get; init; }
+    public IReadOnlyList<JobMemoryContextItem> Items { get; init; } = Array.Empty<JobMemoryContextItem>();
+}
+
+internal sealed class JobMemoryContextItem
+{
+    public string Id { get; init; } = "";
+}

@@ -62,3 +62,13 @@ internal static class JobMemoryWriteback
                || lower.Contains("secret=", StringComparison.Ordinal);
     }
 }
+
+/// <summary>One job as the broker reports it.</summary>
+internal sealed class JobRow
+{
+    public string JobId { get; init; } = "";
+    public string ProjectId { get; init; } = "";
+    public string Title { get; init; } = "";
+    public string State { get; init; } = "";
+    public IReadOnlyList<JobEventView> Events { get; init; } = Array.Empty<JobEventView>();
+}

@@ -379,3 +379,44 @@ internal static class MemoryGraph
             StringComparer.Ordinal.GetHashCode(value.Item3));
     }
 }
+
+internal readonly record struct MemoryGraphPoint(double X, double Y);
+
+internal sealed class MemoryGraphNode
+{
+    public string Id { get; init; } = "";
+    public string Type { get; init; } = "";
+    public string Kind { get; init; } = "";
+    public string Project { get; init; } = "";
+    public string Title { get; init; } = "";
+    public string PublishedAt { get; init; } = "";
+    public string Author { get; init; } = "";
+    public string Status { get; init; } = "";
+    public string Confidence { get; init; } = "";
+    public string SourceType { get; init; } = "";
+    public string SourceFile { get; init; } = "";
+    public string SourceJobId { get; init; } = "";
+    public string SupersededBy { get; init; } = "";
+    public bool Stale { get; init; }
+    public bool Pinned { get; init; }
+    public int Degree { get; init; }
+    public bool IsProject => Type == "project";
+}
+
+internal sealed class MemoryGraphLink
+{
+    public string Source { get; init; } = "";
+    public string Target { get; init; } = "";
+    public string Type { get; init; } = "";
+    public string Reason { get; init; } = "";
+    public double Weight { get; init; }
+}
+
+internal sealed class MemoryGraphData
+{
+    public IReadOnlyList<MemoryGraphNode> Nodes { get; init; } = [];
+    public IReadOnlyList<MemoryGraphLink> Links { get; init; } = [];
+    public int Documents { get; init; }
+    public int Projects { get; init; }
+    public int LinkCount { get; init; }
+}

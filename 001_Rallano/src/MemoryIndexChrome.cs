@@ -302,3 +302,5 @@ internal sealed class MemoryIndexSnapshot
     public string Detail { get; init; } = "";
     public bool CanSync { get; init; }
 }
+
+internal enum MemoryIndexTone { Offline, Working, Error, Online }

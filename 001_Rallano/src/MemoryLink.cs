@@ -32,3 +32,6 @@ internal static class MemoryLink
         _ => "Offline",
     };
 }
+
+
+internal enum MemoryLinkState { Offline, Online, Error }

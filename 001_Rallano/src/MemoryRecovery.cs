@@ -177,3 +177,14 @@ internal static class MemoryRecovery
             Action = action,
         };
 }
+
+internal enum MemoryRecoveryAction
+{
+    Retry,
+    Reauthenticate,
+    ManageScope,
+    SignIn,
+    RefreshAuthentication,
+    UnlockKeyring,
+    ConfigureMemory,
+}

@@ -25,3 +25,5 @@ internal sealed class MemoryProjectRow
     public int Count { get; init; }
     public DateTimeOffset Latest { get; init; }
 }
+
+internal enum MemoryOrigin { Local, Shared, Archived }

@@ -192,3 +192,26 @@ internal static class ProjectFiles
         return false;
     }
 }
+
+/// <summary>One declared workspace root.</summary>
+internal sealed class ProjectRootRow
+{
+    public string Path { get; init; } = "";
+
+    /// <summary>
+    /// Blank input or a non-array gives no rows; entries without a string path are skipped.
+    /// Malformed JSON throws from JsonDocument.Parse.
+    /// </summary>
+    public static List<ProjectRootRow> Parse(string json)
+    {
+        var rows = new List<ProjectRootRow>();
+        if (string.IsNullOrWhiteSpace(json)) return rows;
+        using var document = System.Text.Json.JsonDocument.Parse(json);
+        if (document.RootElement.ValueKind != System.Text.Json.JsonValueKind.Array) return rows;
+        foreach (var item in document.RootElement.EnumerateArray())
+            if (item.ValueKind == System.Text.Json.JsonValueKind.Object && item.TryGetProperty("path", out var path)
+                && path.ValueKind == System.Text.Json.JsonValueKind.String && path.GetString() is { Length: > 0 } text)
+                rows.Add(new ProjectRootRow { Path = text });
+        return rows;
+    }
+}

@@ -35,3 +35,36 @@ sealed class ScopeSnapshot
         };
     }
 }
+
+/// <summary>A project folder in the recents or favourites list.</summary>
+sealed class DiscoveryRow
+{
+    public string Path { get; init; } = "";
+
+    public static List<DiscoveryRow> ParseArray(JsonElement array) =>
+        ScopeRows.Paths(array).Select(path => new DiscoveryRow { Path = path }).ToList();
+}
+
+/// <summary>A saved knowledge folder.</summary>
+sealed class ScopeKnowledgeRow
+{
+    public string Path { get; init; } = "";
+
+    public static List<ScopeKnowledgeRow> ParseArray(JsonElement array) =>
+        ScopeRows.Paths(array).Select(path => new ScopeKnowledgeRow { Path = path }).ToList();
+}
+
+static class ScopeRows
+{
+    /// <summary>
+    /// A non-array value gives no rows; objects without a string path are skipped.
+    /// </summary>
+    public static IEnumerable<string> Paths(JsonElement array)
+    {
+        if (array.ValueKind != JsonValueKind.Array) yield break;
+        foreach (var item in array.EnumerateArray())
+            if (item.ValueKind == JsonValueKind.Object && item.TryGetProperty("path", out var path)
+                && path.ValueKind == JsonValueKind.String && path.GetString() is { Length: > 0 } text)
+                yield return text;
+    }
+}

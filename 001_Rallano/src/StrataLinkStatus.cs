@@ -18,3 +18,5 @@ internal readonly record struct StrataLinkStatus(StrataLinkState State, string C
         _ => ThemeColors.Muted
     };
 }
+
+internal enum StrataLinkState { Online, Connecting, Syncing, Error }

@@ -102,3 +102,8 @@ internal sealed class UpdateNoticeView : UserControl
         }
     }
 }
+
+internal enum UpdatePhase { Available, Downloading, ReadyToInstall, Failed }
+
+/// <summary>Where an update stands; DownloadProgress is a fraction from 0 to 1.</summary>
+internal sealed record UpdateSnapshot(UpdatePhase Phase, string? LatestVersion, double? DownloadProgress = null, string? Error = null);

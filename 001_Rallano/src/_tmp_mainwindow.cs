@@ -1,0 +1,2 @@
+namespace Rallano;
+partial class MainWindow : Microsoft.UI.Xaml.Window {}
