@@ -10,9 +10,9 @@ internal static class CodeSelection
         offset = Math.Clamp(offset, 0, text.Length);
         var idx = offset >= text.Length ? text.Length - 1 : offset;
         // Step back off a break so a caret at a line's end selects that line. For example,
-        // "ab\ncd" at offset 2 gives (0, 2).
-        if (text[idx] == '\n' && idx > 0) idx--;
-        var start = text.LastIndexOf('\n', idx) + 1;
+        // "ab\ncd" at offset 2 gives (0, 2). An empty line stays put: "a\n\nb" at 2 gives (2, 2).
+        if (text[idx] == '\n' && idx > 0 && text[idx - 1] != '\n') idx--;
+        var start = text[idx] == '\n' ? idx : text.LastIndexOf('\n', idx) + 1;
         var nl = text.IndexOf('\n', idx);
         var end = nl < 0 ? text.Length : nl;
         return (start, end);

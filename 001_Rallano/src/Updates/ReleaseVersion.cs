@@ -10,6 +10,7 @@ internal static class ReleaseVersion
     {
         if (string.IsNullOrWhiteSpace(value)) return "";
         string v = value.Trim();
+        if (v.StartsWith('v') || v.StartsWith('V')) v = v[1..];
         // Build metadata after '+' and a prerelease suffix after '-' are cut, e.g.
         // "1.2.3-rc.1+build.5" gives "1.2.3".
         int plus = v.IndexOf('+');
