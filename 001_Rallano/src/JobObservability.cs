@@ -241,6 +241,23 @@ internal static class JobObservability
     }
 
     /// <summary>
+    /// Token lines of an exported log. An unknown count reads "Not reported", never 0, and a total
+    /// from a partial batch or an unfinished job is labelled partial.
+    /// </summary>
+    public static string TokenBlock(JobMetricView metrics, bool complete, int providerUsageSamples)
+    {
+        string Count(long? value) => metrics.HasTelemetry && value is long number ? number.ToString("N0") : "Not reported";
+        var partial = !complete || metrics.TokensPartial;
+        return string.Join("\n",
+            "Provider total tokens: " + Count(metrics.TotalTokens) + (partial && metrics.HasTelemetry && metrics.TotalTokens is not null ? " (partial)" : ""),
+            "Input tokens: " + Count(metrics.InputTokens),
+            "Output tokens: " + Count(metrics.OutputTokens),
+            "Cached input tokens: " + Count(metrics.CachedTokens),
+            "Reasoning tokens: " + Count(metrics.ReasoningTokens),
+            $"Provider usage samples: {providerUsageSamples:N0}");
+    }
+
+    /// <summary>
     /// Three-tier short form: 999 stays "999", 1,250 gives "1.3k", 12,000 gives "12k", 2,500,000
     /// gives "2.5m".
     /// </summary>

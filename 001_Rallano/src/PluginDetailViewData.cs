@@ -61,3 +61,66 @@ internal sealed class PluginDetailCallbacks
     public required Action OpenSecurity { get; init; }
     public required Action ShowLogs { get; init; }
 }
+
+internal enum PluginOperationalState { Ready, NeedsSetup, Degraded, Disabled, UpdateAvailable, Error }
+
+internal sealed class PluginConnectionModel
+{
+    public string Id { get; init; } = "";
+    public string Name { get; init; } = "";
+    public string State { get; init; } = "";
+    public string Health { get; init; } = "";
+    public string Environment { get; init; } = "";
+    public int CapabilityCount { get; init; }
+    public IReadOnlyList<PluginCredentialModel> Credentials { get; init; } = [];
+    /// <summary>
+    /// True while the connection's setup form is shown.
+    /// </summary>
+    public bool Open { get; init; }
+    public IReadOnlyList<PluginConnectionFieldModel> Fields { get; init; } = [];
+}
+
+internal sealed class PluginDetailModel
+{
+    public string Id { get; init; } = "";
+    public string Name { get; init; } = "";
+    public string Publisher { get; init; } = "";
+    public string VerificationLabel { get; init; } = "";
+    public string Description { get; init; } = "";
+    public string SourceLabel { get; init; } = "";
+    public string Version { get; init; } = "";
+    public string Latest { get; init; } = "";
+    public string MinimumRallano { get; init; } = "";
+    public string Api { get; init; } = "";
+    public string Channel { get; init; } = "";
+    public bool Installed { get; init; }
+    public bool Compatible { get; init; }
+    public PluginOperationalState OperationalState { get; init; }
+    public string SecurityEvent { get; init; } = "";
+    public IReadOnlyList<PluginConnectionTypeModel> ConnectionTypes { get; init; } = [];
+    public IReadOnlyList<PluginConnectionModel> Connections { get; init; } = [];
+    public IReadOnlyList<PluginCapabilityGroupModel> CapabilityGroups { get; init; } = [];
+    public int CapabilityCount => CapabilityGroups.Sum(group => group.Capabilities.Count);
+    public IReadOnlyList<PluginPermissionModel> Permissions { get; init; } = [];
+    public PluginPolicyModel Policy { get; init; } = new();
+    public PluginHealthModel Health { get; init; } = new();
+    public string Diagnostics { get; init; } = "";
+    public IReadOnlyList<string> Logs { get; init; } = [];
+    public IReadOnlyList<PluginJobModel> Jobs { get; init; } = [];
+    public IReadOnlyList<string> Surfaces { get; init; } = [];
+    public string SupportUrl { get; init; } = "";
+    public string LocalPath { get; init; } = "";
+    public string Signature { get; init; } = "";
+    public string ManagedBy { get; init; } = "";
+    /// <summary>
+    /// Access the latest release requests beyond the installed one.
+    /// </summary>
+    public IReadOnlyList<string> Review { get; init; } = [];
+    public string Changelog { get; init; } = "";
+    /// <summary>
+    /// The main management action; the page lists it with Actions only in the Ready state.
+    /// </summary>
+    public string Primary { get; init; } = "";
+    public IReadOnlyList<string> Actions { get; init; } = [];
+    public IReadOnlyList<string> DangerActions { get; init; } = [];
+}
