@@ -39,6 +39,25 @@ internal sealed class FileMentionInput : RichEditBox
     public Border Suggestion { get; }
     internal Func<string, string, Task<ComposerCompletion[]>>? Lookup { get; set; }
     internal Func<string, Task<string[]>>? FileLookup { get; set; }
+    public FileMentionInput()
+    {
+        _list = new ListView { IsItemClickEnabled = true, SelectionMode = ListViewSelectionMode.Single, MaxHeight = 280 };
+        _list.SelectionChanged += List_SelectionChanged;
+        _list.ItemClick += Suggestion_ItemClick;
+        Suggestion = new Border
+        {
+            Child = _list,
+            Background = ThemeColors.Brush(ThemeColors.Elevated),
+            BorderBrush = ThemeColors.Brush(ThemeColors.Border),
+            BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(6),
+            Visibility = Visibility.Collapsed
+        };
+        TextChanged += Text_TextChanged;
+        TextChanged += RichEditBox_TextChanged;
+        SelectionChanged += Text_SelectionChanged;
+        Unloaded += RichEditBox_Unloaded;
+    }
     public string Text
     {
         get

@@ -149,6 +149,11 @@ internal sealed class SourceControlPane : UserControl {
     }
 
     public void Refresh() => RefreshAsync();
+    public void SelectRepository(string path) {
+        _selection.SelectRepository(path);
+        NativeCore.GitSelectRepo(path);
+        Refresh();
+    }
     public void CheckRemote() => CheckRemoteAsync();
 
     private async Task RefreshAsync(bool fetch = true) {

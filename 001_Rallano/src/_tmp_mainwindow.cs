@@ -1,2 +1,0 @@
-namespace Rallano;
-partial class MainWindow : Microsoft.UI.Xaml.Window {}
