@@ -23,10 +23,6 @@ internal static class NativeCore
     private const string NoPlugins = "No plugins are installed.";
     private const string NoProvider = "No augmentation provider is available in this build.";
 
-    private static readonly HashSet<string> SkipDirs = new(StringComparer.OrdinalIgnoreCase)
-    { ".git", "node_modules", "build", "vendor", "third_party", ".venv",
-      "__pycache__", ".vs", ".idea", "bin", "obj", "dist", "out", ".tmpcl" };
-
     private static readonly object SearchGate = new();
     private static CancellationTokenSource _search = new();
     private static string _repository = "";
@@ -361,7 +357,7 @@ internal static class NativeCore
             if (exclude.Count > 0 && GlobMatch(exclude, relative)) continue;
             if ((attributes & FileAttributes.Directory) != 0)
             {
-                if (SkipDirs.Contains(Path.GetFileName(entry))) continue;
+                if (ProjectFiles.SkipDirs.Contains(Path.GetFileName(entry))) continue;
                 foreach (var file in SearchFiles(root, entry, include, exclude, token)) yield return file;
             }
             else if (include.Count == 0 || GlobMatch(include, relative))

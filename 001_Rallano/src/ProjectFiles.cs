@@ -7,7 +7,7 @@ internal static class ProjectFiles
 {
     public sealed record ProjectFile(string Path, string Relative, string RootLabel);
 
-    static readonly HashSet<string> SkipDirs = new(StringComparer.OrdinalIgnoreCase)
+    internal static readonly HashSet<string> SkipDirs = new(StringComparer.OrdinalIgnoreCase)
     { ".git", "node_modules", "build", "vendor", "third_party", ".venv",
       "__pycache__", ".vs", ".idea", "bin", "obj", "dist", "out", ".tmpcl" };
 
