@@ -32,7 +32,10 @@ namespace Rallano
             Capability = Str(item, "capability"),
             Connection = Str(item, "connection"),
             ActionClass = Str(item, "actionClass"),
+            ToolName = Str(item, "toolName"),
             Preview = Str(item, "preview"),
+            Arguments = Str(item, "arguments"),
+            ArgumentsOmitted = item.TryGetProperty("argumentsOmitted", out var omitted) && omitted.TryGetInt32(out var count) ? count : 0,
             State = Str(item, "state"),
             Result = Str(item, "result"),
         };
