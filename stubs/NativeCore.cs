@@ -36,14 +36,6 @@ internal static class NativeCore
     private static string WorkspaceArray(string key)
         => ReadSettings(WorkspaceFile)?[key] is JsonArray list ? list.ToJsonString() : "[]";
 
-    private static IEnumerable<string> KnowledgePaths()
-        => (JsonNode.Parse(KnowledgeJson()) as JsonArray ?? new JsonArray())
-            .OfType<JsonObject>()
-            .Where(item => item["enabled"]?.GetValueKind() != JsonValueKind.False)
-            .Select(item => Text(item["path"]))
-            .Where(path => path.Length > 0)
-            .ToList();
-
     public static string GitReposJson()
     {
         var repos = Repositories().Select(path =>
@@ -426,7 +418,7 @@ internal static class NativeCore
                 case "capabilities":
                     return JsonSerializer.Serialize(new { ok = true, local = true, remote = false });
                 case "index":
-                    var documents = MemoryCatalog.Scan(MemoryCatalog.Roots(ProjectFiles.RootPaths(), KnowledgePaths()));
+                    var documents = MemoryCatalog.Scan(MemoryCatalog.Roots(ProjectFiles.RootPaths(), MemoryAutoSync.KnowledgeRoots()));
                     WriteSettings(IndexFile, JsonSerializer.Serialize(new
                     {
                         indexed_at = DateTimeOffset.UtcNow.ToString("O"),

@@ -446,7 +446,7 @@ internal static class MemoryAutoSync
     /// A lazy iterator, so the knowledge list is only fetched when it is enumerated; every failure
     /// ends the sequence without throwing.
     /// </summary>
-    private static IEnumerable<string> KnowledgeRoots()
+    internal static IEnumerable<string> KnowledgeRoots()
     {
         string json;
         try { json = NativeCore.KnowledgeJson(); }

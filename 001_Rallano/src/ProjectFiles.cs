@@ -204,14 +204,8 @@ internal sealed class ProjectRootRow
     /// </summary>
     public static List<ProjectRootRow> Parse(string json)
     {
-        var rows = new List<ProjectRootRow>();
-        if (string.IsNullOrWhiteSpace(json)) return rows;
+        if (string.IsNullOrWhiteSpace(json)) return [];
         using var document = System.Text.Json.JsonDocument.Parse(json);
-        if (document.RootElement.ValueKind != System.Text.Json.JsonValueKind.Array) return rows;
-        foreach (var item in document.RootElement.EnumerateArray())
-            if (item.ValueKind == System.Text.Json.JsonValueKind.Object && item.TryGetProperty("path", out var path)
-                && path.ValueKind == System.Text.Json.JsonValueKind.String && path.GetString() is { Length: > 0 } text)
-                rows.Add(new ProjectRootRow { Path = text });
-        return rows;
+        return ScopeRows.Paths(document.RootElement).Select(path => new ProjectRootRow { Path = path }).ToList();
     }
 }
