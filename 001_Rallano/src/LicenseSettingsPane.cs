@@ -287,7 +287,12 @@ internal sealed class LicenseSettingsPane : StackPanel
             var error = "";
             // The value is passed as the third argument. Only complete_signin uses it here,
             // carrying the pasted text.
-            if (!await Task.Run(() => NativeCore.LicenseAction(action, "{}", value, out error)))
+            var ok = await Task.Run(() => NativeCore.LicenseAction(action, "{}", value, out error));
+            // The pane is redrawn even after a failed action so it reflects whatever state the
+            // native side now holds. Refresh runs before the result message because a successful
+            // Refresh clears _status.
+            await Refresh();
+            if (!ok)
                 _status.Text = error;
             else
             {
@@ -296,9 +301,6 @@ internal sealed class LicenseSettingsPane : StackPanel
                 else if (action == "return_to_solo")
                     _status.Text = "Returned to Solo / Community.";
             }
-            // The pane is redrawn even after a failed action so it reflects whatever state the
-            // native side now holds.
-            await Refresh();
         }
         finally
         {
