@@ -135,16 +135,28 @@ public class UpdateTests
         Assert.Equal(new UpdateSnapshot(UpdatePhase.Downloading, "1.4.2", 1.0), seen[^2]);
         Assert.Equal(new UpdateSnapshot(UpdatePhase.ReadyToInstall, "1.4.2"), seen[^1]);
         Assert.Equal(body, File.ReadAllBytes(Path.Combine(UpdateCheck.DownloadFolder, "Rallano-1.4.2.msi")));
+        // A later check that finds a newer release leaves nothing ready to install.
+        string manifest = Path.Combine(data.Root, "latest.json");
+        File.WriteAllText(manifest, File.ReadAllText(manifest).Replace("1.4.2", "1.5.0"));
+        Assert.True(await check.CheckAsync());
+        Assert.False(check.StartInstaller());
+        Assert.Equal(new UpdateSnapshot(UpdatePhase.Failed, "1.5.0", Error: "No verified update is ready to install."), check.Current);
     }
 
     [Theory]
-    [InlineData(true, "Update download is 1000 bytes; the manifest says 1001.")]
-    [InlineData(false, "Update download does not match its SHA-256.")]
-    public async Task Download_SizeOrHashMismatchFailsAndRemovesFile(bool badSize, string error)
+    [InlineData("size", "Update download is 1000 bytes; the manifest says 1001.")]
+    [InlineData("hash", "Update download does not match its SHA-256.")]
+    [InlineData("signed", "Update download's Authenticode signature cannot be verified on this system.")]
+    public async Task Download_SizeHashOrSignatureFailsAndRemovesFile(string fault, string error)
     {
         using var data = new TempAppData();
         byte[] body = new byte[1000];
-        using var l = Serve(data, body, badSize ? "1001" : "1000", badSize ? Convert.ToHexString(SHA256.HashData(body)) : new string('0', 64));
+        using var l = Serve(data, body, fault == "size" ? "1001" : "1000", fault == "hash" ? new string('0', 64) : Convert.ToHexString(SHA256.HashData(body)));
+        if (fault == "signed")
+        {
+            string manifest = Path.Combine(data.Root, "latest.json");
+            File.WriteAllText(manifest, File.ReadAllText(manifest).Replace("{", """{"signature_status":"signed",""", StringComparison.Ordinal));
+        }
         var check = new UpdateCheck { RunningVersion = "1.0.0" };
         Assert.False(await check.DownloadAsync());
         Assert.Equal(new UpdateSnapshot(UpdatePhase.Failed, "1.4.2", Error: error), check.Current);

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Globalization;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 
@@ -45,6 +46,7 @@ internal sealed class UpdateCheck
     public async Task<bool> CheckAsync()
     {
         _manifest = null;
+        _msiPath = null;
         try
         {
             if (!File.Exists(SettingsPath)) return false;
@@ -64,9 +66,9 @@ internal sealed class UpdateCheck
     }
 
     /// <summary>
-    /// Downloads the installer into DownloadFolder with Downloading progress, checks Size and Sha256,
-    /// and raises ReadyToInstall; any failure raises Failed and removes the file. Checks first when no
-    /// update is known yet.
+    /// Downloads the installer into DownloadFolder with Downloading progress, checks Size, Sha256 and,
+    /// when the manifest requires it, the Authenticode signature, and raises ReadyToInstall; any
+    /// failure raises Failed and removes the file. Checks first when no update is known yet.
     /// </summary>
     public async Task<bool> DownloadAsync()
     {
@@ -104,6 +106,7 @@ internal sealed class UpdateCheck
             }
             error = m.Size is long size && size != done ? $"Update download is {done} bytes; the manifest says {size}."
                 : Convert.ToHexStringLower(sha.GetHashAndReset()) != m.Sha256 ? "Update download does not match its SHA-256."
+                : m.RequiresAuthenticode ? AuthenticodeError(path)
                 : "";
             if (error.Length == 0)
             {
@@ -144,6 +147,71 @@ internal sealed class UpdateCheck
         Assembly? entry = Assembly.GetEntryAssembly();
         return entry?.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
             ?? entry?.GetName().Version?.ToString() ?? "";
+    }
+
+    /// <summary>"" when the file's Authenticode signature verifies through the system's trust check.</summary>
+    private static string AuthenticodeError(string path)
+    {
+        if (!OperatingSystem.IsWindows()) return "Update download's Authenticode signature cannot be verified on this system.";
+        var fileInfo = new WinTrustFileInfo { Size = Marshal.SizeOf<WinTrustFileInfo>(), FilePath = path };
+        IntPtr file = Marshal.AllocHGlobal(fileInfo.Size);
+        try
+        {
+            Marshal.StructureToPtr(fileInfo, file, false);
+            var data = new WinTrustData
+            {
+                Size = Marshal.SizeOf<WinTrustData>(),
+                UiChoice = WtdUiNone,
+                UnionChoice = WtdChoiceFile,
+                File = file,
+                StateAction = WtdStateActionVerify,
+            };
+            var action = GenericVerifyV2;
+            int result = WinVerifyTrust(IntPtr.Zero, ref action, ref data);
+            data.StateAction = WtdStateActionClose;
+            WinVerifyTrust(IntPtr.Zero, ref action, ref data);
+            return result == 0 ? "" : $"Update download's Authenticode signature does not verify (0x{result:X8}).";
+        }
+        finally
+        {
+            Marshal.DestroyStructure<WinTrustFileInfo>(file);
+            Marshal.FreeHGlobal(file);
+        }
+    }
+
+    private const int WtdUiNone = 2;
+    private const int WtdChoiceFile = 1;
+    private const int WtdStateActionVerify = 1;
+    private const int WtdStateActionClose = 2;
+    private static readonly Guid GenericVerifyV2 = new("00AAC56B-CD44-11D0-8CC2-00C04FC295EE");
+
+    [DllImport("wintrust.dll")] private static extern int WinVerifyTrust(IntPtr hwnd, ref Guid action, ref WinTrustData data);
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct WinTrustFileInfo
+    {
+        public int Size;
+        public string FilePath;
+        public IntPtr File;
+        public IntPtr KnownSubject;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct WinTrustData
+    {
+        public int Size;
+        public IntPtr PolicyCallbackData;
+        public IntPtr SipClientData;
+        public int UiChoice;
+        public int RevocationChecks;
+        public int UnionChoice;
+        public IntPtr File;
+        public int StateAction;
+        public IntPtr StateData;
+        public IntPtr UrlReference;
+        public int ProvFlags;
+        public int UiContext;
+        public IntPtr SignatureSettings;
     }
 
     private bool Fail(string error)
