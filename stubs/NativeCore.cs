@@ -53,7 +53,8 @@ internal static class NativeCore
         return JsonSerializer.Serialize(new { ok = true, repos });
     }
 
-    public static void GitSelectRepo(string path) => _repository = path ?? "";
+    /// <summary>Selects the repository that holds the folder: its top, as git gives it.</summary>
+    public static void GitSelectRepo(string path) => _repository = TopLevel(path ?? "") ?? path ?? "";
 
     public static string GitStatusJson()
     {
@@ -93,7 +94,9 @@ internal static class NativeCore
             "push" => Done(Git(repo, "push")),
             "add" => Done(Git(repo, "add", "--", arg1)),
             "unstage" => Done(Git(repo, "reset", "-q", "--", arg1)),
-            "discard" => Done(Git(repo, "checkout", "--", arg1)),
+            // An untracked file has nothing to restore, so discarding it removes it.
+            "discard" => Done(Git(repo, "ls-files", "--error-unmatch", "--", arg1).Code == 0
+                ? Git(repo, "checkout", "--", arg1) : Git(repo, "clean", "-f", "-q", "--", arg1)),
             "switch" => Done(Switch(repo, arg1)),
             "commit" => Done(Git(repo, "commit", "-m", arg1)),
             _ => Fail($"Unknown git action: {action}")
@@ -157,13 +160,17 @@ internal static class NativeCore
     {
         var repos = new List<string>();
         foreach (var root in ProjectFiles.RootPaths())
-        {
-            var result = Git(root, "rev-parse", "--show-toplevel");
-            if (result.Code != 0 || result.Output.Trim().Length == 0) continue;
-            var top = Path.GetFullPath(result.Output.Trim());
-            if (!repos.Contains(top, StringComparer.OrdinalIgnoreCase)) repos.Add(top);
-        }
+            if (TopLevel(root) is { } top && !repos.Contains(top, StringComparer.OrdinalIgnoreCase)) repos.Add(top);
         return repos;
+    }
+
+    /// <summary>The top folder of the git work tree that holds the folder, or null.</summary>
+    private static string? TopLevel(string folder)
+    {
+        // git -C "" would run in the working directory.
+        if (folder.Length == 0) return null;
+        var result = Git(folder, "rev-parse", "--show-toplevel");
+        return result.Code == 0 && result.Output.Trim().Length > 0 ? Path.GetFullPath(result.Output.Trim()) : null;
     }
 
     private static string? SelectedRepository()
@@ -471,7 +478,7 @@ internal static class NativeCore
     /// <summary>Payload {"hours": 720 or null, "project": name or null}.</summary>
     private static string MemoryGraphJson(JsonElement input)
     {
-        int? hours = input.TryGetProperty("hours", out var h) && h.TryGetInt32(out var value) ? value : null;
+        int? hours = input.TryGetProperty("hours", out var h) && h.ValueKind == JsonValueKind.Number && h.TryGetInt32(out var value) ? value : null;
         var project = Str(input, "project");
         var documents = ReadIndex().Documents
             .Where(document => project.Length == 0 || string.Equals(document.Project, project, StringComparison.OrdinalIgnoreCase));

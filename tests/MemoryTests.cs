@@ -71,6 +71,7 @@ public class MemoryTests
             (probe.State, probe.Caption, index.Tone, index.Counts));
         var g = Parse(await ReadGraphAsync());
         Assert.Equal("2 1 2 app,h1,p1", $"{g.Documents} {g.Projects} {g.LinkCount} {string.Join(",", g.Nodes.Select(n => n.Title).Order(StringComparer.Ordinal))}");
+        Assert.Equal(2, Parse(await ReadGraphAsync(hours: null)).Documents);
         string F(string name, string text = "") => W(data.Root + "/" + name, text);
         Assert.Equal(new[] { true, false, false }, new[] { F("a", """{"enabled":true}"""), F("b", """{"enabled":"true"}"""), F("c", "{") }.Select(IsConfigured));
         var (bin, path) = (data.Root + "/bin", $"\"{data.Root}/app\"{Path.PathSeparator}");
