@@ -207,6 +207,18 @@ public class MemoryTests
     }
 
     [Fact]
+    public async Task ProjectSurfacePayloadListsTheProjectsIndexedDocuments()
+    {
+        using var data = new TempAppData();
+        Workspace(data, "handoff/app/h1.md", "plans/app/p1.md");
+        Assert.True(await RequestSyncNowAsync());
+        var app = P(await MainWindow.ProjectSurfaceJsonAsync(new EstateRow { ProjectId = data.Root + "/app", DisplayName = "app" }, 3));
+        Assert.Equal(("handoff h1 app,plan p1 app", "", 3L, false), (string.Join(",", app.Memory.Select(e => $"{e.Kind} {e.Title} {e.Project}").Order(StringComparer.Ordinal)), app.MemoryContent, app.Generation, app.ShowEmptyMemoryCopy));
+        var web = P(await MainWindow.ProjectSurfaceJsonAsync(new EstateRow { ProjectId = data.Root + "/web", DisplayName = "web" }, 4));
+        Assert.Equal((0, "Empty", true), (web.Memory.Count, web.MemoryContent, web.ShowEmptyMemoryCopy));
+    }
+
+    [Fact]
     public void SurfaceModelParsesLenientlyAndAppliesItsRules()
     {
         var m = P("""{"project":"a","projectId":7,"memoryState":"Connected","generation":5,"memory":[3]}""");
