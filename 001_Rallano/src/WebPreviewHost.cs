@@ -21,6 +21,7 @@ internal sealed class WebPreviewHost : UserControl
     private const string PreviewHostName = "preview.example";
     private readonly WebView2 _webView = new();
     private readonly Task _ready;
+    private string _title = "";
 
     internal WebPreviewSession Session { get; }
     internal bool AgentShared { get; set; }
@@ -36,6 +37,7 @@ internal sealed class WebPreviewHost : UserControl
         _webView.NavigationCompleted += (_, _) =>
         {
             if (_webView.Source != null) Session.CurrentUri = _webView.Source;
+            _title = _webView.CoreWebView2?.DocumentTitle ?? "";
         };
         _ready = InitializeAsync();
     }
@@ -97,7 +99,7 @@ internal sealed class WebPreviewHost : UserControl
     internal JsonNode AgentMetadata() => new JsonObject
     {
         ["session"] = Session.Id,
-        ["title"] = BrowserDiagnosticsRedaction.RedactText(_webView.CoreWebView2?.DocumentTitle ?? ""),
+        ["title"] = BrowserDiagnosticsRedaction.RedactText(_title),
         ["url"] = Session.CurrentUri == null ? null : BrowserDiagnosticsRedaction.Url(Session.CurrentUri.AbsoluteUri),
         ["control"] = AgentControlEnabled
     };
