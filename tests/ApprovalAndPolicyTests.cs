@@ -23,6 +23,7 @@ public class ApprovalAndPolicyTests
         Assert.Equal(("a1", "j", "push", "{\"x\":1}", 3, true, true), (row.ApprovalId, row.JobId, row.ToolName, row.Arguments, row.ArgumentsOmitted, row.JobScopeAvailable, row.Waiting));
         var odd = ApprovalRow.Parse(Json("""{"approvalId":5,"preview":null,"argumentsOmitted":3000000000,"jobScopeAvailable":"true","waiting":1}"""));
         Assert.Equal(("", "", 0, false, false), (odd.ApprovalId, odd.Preview, odd.ArgumentsOmitted, odd.JobScopeAvailable, odd.Waiting));
+        Assert.Equal((0, 0), (ApprovalRow.Parse(Json("""{"argumentsOmitted":"2"}""")).ArgumentsOmitted, BrokerOperationRow.Parse(Json("""{"argumentsOmitted":null}""")).ArgumentsOmitted));
     }
 
     const string Operation = """{"operationId":"o1","approvalId":"a1","threadId":"t","capability":"git","connection":"c","actionClass":"write","toolName":"push","preview":"p","arguments":"{}","argumentsOmitted":2,"state":"done","result":7}""";

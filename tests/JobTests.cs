@@ -16,8 +16,12 @@ public class JobTests
         var m = M("""{"hasTelemetry":true,"tokensPartial":1,"turns":2.5,"fileReads":3,"totalTokens":12,"inputTokens":1.5,"tools":{"Read":2,"Zero":0,"Frac":1.5}}""");
         Assert.Equal((true, false, 0, 3, 12L, (long?)null, 1), (m.HasTelemetry, m.TokensPartial, m.Turns, m.FileReads, m.TotalTokens, m.InputTokens, m.Tools.Count));
         Assert.False(M("[1]").HasTelemetry);
+        var n = M("""{"hasTelemetry":true,"turns":null,"fileReads":"3","totalTokens":null,"inputTokens":"5","tools":{"Read":null,"Edit":2}}""");
+        Assert.Equal((0, 0, (long?)null, (long?)null, "Edit"), (n.Turns, n.FileReads, n.TotalTokens, n.InputTokens, n.Tools.Keys.Single()));
         var e = E("""{"category":"file","action":7,"durationMs":12}""");
         Assert.Equal(("file", "", 0L, (long?)12, (long?)null), (e.Category, e.Action, e.At, e.DurationMs, e.MemoryResultCount));
+        var ne = E("""{"at":null,"lineStart":"4","durationMs":null,"memoryResultCount":"2"}""");
+        Assert.Equal((0L, 0, (long?)null, (long?)null), (ne.At, ne.LineStart, ne.DurationMs, ne.MemoryResultCount));
     }
 
     [Fact]

@@ -56,7 +56,7 @@ public class SafeGuardAndVaultTests
     [Fact]
     public void SafeGuard_Parse_ReadsEnvelopeAndFindings()
     {
-        var scan = SafeGuardScan.Parse("""{"ok":true,"admission":"a","critical":1,"review":2.5,"remaining":2,"findings":[3,{"path":"a.env","line":4,"rule_id":"r","status":"OPEN","fingerprint":"f"},{"path":"A.ENV","status":"EXCLUDED"},{"path":"b.env","status":"open"}]}""");
+        var scan = SafeGuardScan.Parse("""{"ok":true,"admission":"a","critical":1,"review":2.5,"remaining":2,"info":null,"findings":[3,{"path":"a.env","line":4,"rule_id":"r","status":"OPEN","fingerprint":"f"},{"path":"A.ENV","status":"EXCLUDED","line":"2"},{"path":"b.env","status":"open"}]}""");
         Assert.Equal((true, "a", 1, 0, 2, 3), (scan.Ok, scan.Admission, scan.Critical, scan.Review, scan.Remaining, scan.Findings.Count));
         Assert.Equal(("a.env", 4, "r", "f"), (scan.Findings[0].Path, scan.Findings[0].Line, scan.Findings[0].RuleId, scan.Findings[0].Fingerprint));
         Assert.Equal((1, true, true), (scan.OpenFileCount, scan.NeedsReview, scan.HasReport));

@@ -42,7 +42,7 @@ namespace Rallano
                 ToolName = Str(item, "toolName"),
                 Preview = Str(item, "preview"),
                 Arguments = Str(item, "arguments"),
-                ArgumentsOmitted = item.TryGetProperty("argumentsOmitted", out var oe) && oe.TryGetInt32(out var o) ? o : 0,
+                ArgumentsOmitted = item.TryGetProperty("argumentsOmitted", out var oe) && oe.ValueKind == JsonValueKind.Number && oe.TryGetInt32(out var o) ? o : 0,
                 JobScopeAvailable = item.TryGetProperty("jobScopeAvailable", out var jse)
                                     && jse.ValueKind == JsonValueKind.True,
                 Waiting = item.TryGetProperty("waiting", out var we) && we.ValueKind == JsonValueKind.True,

@@ -98,7 +98,7 @@ internal sealed class JobMetricView
         {
             // Only positive whole counts are kept; zero, negative, fractional or non-numeric
             // entries are dropped, so a tool never shows with a count of 0.
-            if (property.Value.TryGetInt32(out var count) && count > 0)
+            if (property.Value.ValueKind == JsonValueKind.Number && property.Value.TryGetInt32(out var count) && count > 0)
                 tools[property.Name] = count;
         }
 
@@ -116,14 +116,14 @@ internal sealed class JobMetricView
     /// none observed.
     /// </summary>
     private static int Int(JsonElement item, string name) =>
-        item.TryGetProperty(name, out var value) && value.TryGetInt32(out var number) ? number : 0;
+        item.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var number) ? number : 0;
 
     /// <summary>
     /// Token and line totals stay null when absent or non-integer, keeping "unknown" distinct from
     /// a reported zero.
     /// </summary>
     private static long? Long(JsonElement item, string name) =>
-        item.TryGetProperty(name, out var value) && value.TryGetInt64(out var number) ? number : null;
+        item.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt64(out var number) ? number : null;
 }
 
 /// <summary>
@@ -160,8 +160,8 @@ internal sealed class JobEventView
         Status = Text(item, "status"),
         Path = Text(item, "path"),
         Summary = Text(item, "summary"),
-        At = item.TryGetProperty("at", out var at) && at.TryGetInt64(out var value) ? value : 0,
-        LineStart = item.TryGetProperty("lineStart", out var line) && line.TryGetInt32(out var lineValue) ? lineValue : 0,
+        At = item.TryGetProperty("at", out var at) && at.ValueKind == JsonValueKind.Number && at.TryGetInt64(out var value) ? value : 0,
+        LineStart = item.TryGetProperty("lineStart", out var line) && line.ValueKind == JsonValueKind.Number && line.TryGetInt32(out var lineValue) ? lineValue : 0,
         Tool = Text(item, "tool"),
         DurationMs = Long(item, "durationMs"),
         MemoryOperation = Text(item, "memoryOperation"),
@@ -185,7 +185,7 @@ internal sealed class JobEventView
             ? value.GetString() ?? "" : "";
 
     private static long? Long(JsonElement item, string name) =>
-        item.TryGetProperty(name, out var value) && value.TryGetInt64(out var number) ? number : null;
+        item.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt64(out var number) ? number : null;
 }
 
 internal static class JobObservability

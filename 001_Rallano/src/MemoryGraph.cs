@@ -49,6 +49,7 @@ internal static class MemoryGraph
         {
             using var document = JsonDocument.Parse(json);
             var root = document.RootElement;
+            if (root.ValueKind != JsonValueKind.Object) return new();
             var nodes = new List<MemoryGraphNode>();
             var links = new List<MemoryGraphLink>();
             if (root.TryGetProperty("nodes", out var rawNodes) && rawNodes.ValueKind == JsonValueKind.Array)
@@ -348,13 +349,13 @@ internal static class MemoryGraph
                node.Kind.Contains(needle, StringComparison.OrdinalIgnoreCase) ||
                node.Author.Contains(needle, StringComparison.OrdinalIgnoreCase);
     }
-    private static string Text(JsonElement row, string name, string fallback = "") => row.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() ?? fallback : fallback;
+    private static string Text(JsonElement row, string name, string fallback = "") => row.ValueKind == JsonValueKind.Object && row.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() ?? fallback : fallback;
     /// <summary>
     /// A number that is not an integer or is out of range for int falls back to the default.
     /// </summary>
-    private static int Number(JsonElement row, string name, int fallback = 0) => row.TryGetProperty(name, out var value) && value.TryGetInt32(out var number) ? number : fallback;
+    private static int Number(JsonElement row, string name, int fallback = 0) => row.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var number) ? number : fallback;
     private static bool Flag(JsonElement row, string name) => row.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.True;
-    private static double Decimal(JsonElement row, string name) => row.TryGetProperty(name, out var value) && value.TryGetDouble(out var number) ? number : 0;
+    private static double Decimal(JsonElement row, string name) => row.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetDouble(out var number) ? number : 0;
     private static void FitToCanvas(double[] x, double[] y, bool[] move, double width, double height)
     {
         // Uniformly scales the occupied bounding box (between 0.72x and 1.35x)

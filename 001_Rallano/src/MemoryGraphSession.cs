@@ -65,8 +65,8 @@ internal sealed class MemoryGraphSession
                 {
                     // A missing or non-numeric coordinate becomes NaN, so the finiteness check
                     // below drops that node rather than placing it at zero.
-                    var x = prop.Value.TryGetProperty("x", out var xe) && xe.TryGetDouble(out var xv) ? xv : double.NaN;
-                    var y = prop.Value.TryGetProperty("y", out var ye) && ye.TryGetDouble(out var yv) ? yv : double.NaN;
+                    var x = prop.Value.TryGetProperty("x", out var xe) && xe.ValueKind == JsonValueKind.Number && xe.TryGetDouble(out var xv) ? xv : double.NaN;
+                    var y = prop.Value.TryGetProperty("y", out var ye) && ye.ValueKind == JsonValueKind.Number && ye.TryGetDouble(out var yv) ? yv : double.NaN;
                     if (double.IsFinite(x) && double.IsFinite(y))
                         positions[prop.Name] = new MemoryGraphPoint(x, y);
                 }

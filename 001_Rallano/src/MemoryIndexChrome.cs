@@ -99,7 +99,7 @@ internal static class MemoryIndexChrome
                 // skipped below.
                 var kind = kindElement.GetString() ?? "";
                 var n = 0;
-                if (entry.TryGetProperty("n", out var nEl) && nEl.TryGetInt32(out var nVal))
+                if (entry.TryGetProperty("n", out var nEl) && nEl.ValueKind == JsonValueKind.Number && nEl.TryGetInt32(out var nVal))
                 {
                     n = nVal;
                 }
@@ -249,7 +249,7 @@ internal static class MemoryIndexChrome
                 {
                     // An "error" member that is absent or JSON null counts as no error; any other
                     // value, even false or an empty string, counts as an error.
-                    localOnly = !lastResult.TryGetProperty("error", out var erroredLeg)
+                    localOnly = !index.TryGetProperty("error", out var erroredLeg)
                         || erroredLeg.ValueKind is JsonValueKind.Null or JsonValueKind.Undefined;
                 }
             }

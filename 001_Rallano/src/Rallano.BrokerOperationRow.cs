@@ -35,7 +35,7 @@ namespace Rallano
             ToolName = Str(item, "toolName"),
             Preview = Str(item, "preview"),
             Arguments = Str(item, "arguments"),
-            ArgumentsOmitted = item.TryGetProperty("argumentsOmitted", out var omitted) && omitted.TryGetInt32(out var count) ? count : 0,
+            ArgumentsOmitted = item.TryGetProperty("argumentsOmitted", out var omitted) && omitted.ValueKind == JsonValueKind.Number && omitted.TryGetInt32(out var count) ? count : 0,
             State = Str(item, "state"),
             Result = Str(item, "result"),
         };

@@ -168,7 +168,7 @@ internal sealed class SafeGuardScan {
 
     private static int Int(JsonElement obj, string name) {
         // Numbers with a fraction or outside the Int32 range read as 0.
-        return obj.TryGetProperty(name, out JsonElement element) && element.TryGetInt32(out int value) ? value : 0;
+        return obj.TryGetProperty(name, out JsonElement element) && element.ValueKind == JsonValueKind.Number && element.TryGetInt32(out int value) ? value : 0;
     }
 }
 

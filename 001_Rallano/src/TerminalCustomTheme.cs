@@ -27,7 +27,7 @@ internal static class TerminalCustomTheme
             // leave the default in place.
             foreach (var token in Tokens)
                 if (document.RootElement.TryGetProperty(token.Key, out var value)
-                    && value.GetString() is { Length: 7 } color && color[0] is '#')
+                    && value.ValueKind == JsonValueKind.String && value.GetString() is { Length: 7 } color && color[0] is '#')
                     values[token.Key] = color;
         }
         catch(Exception e) when (e is IOException or UnauthorizedAccessException or JsonException) { }
