@@ -16,6 +16,7 @@ public class ChatAndComposerTests
             ("Ask", "fix the login bug", "Execute"),
             ("Execute", "why does it fail?", null),
             ("ask", "create a plan for the migration", "Plan"),
+            ("Ask", "plan the migration", "Plan"),
             ("Plan", "create a plan for the migration", "Execute"),
             ("Ask", "draft a plan and then implement it", "Execute"),
             ("Plan", "is the fixture loaded?", "Ask"),

@@ -135,6 +135,9 @@ public class MemoryTests
 """);
         Assert.Equal("p,d document d True 0 0.5", $"{string.Join(",", g.Nodes.Select(n => n.Id))} {g.Nodes[1].Type} {g.Nodes[1].Title} {g.Nodes[1].Pinned} {g.Nodes[1].Degree} {Assert.Single(g.Links).Weight}");
         Assert.Equal((40, 1, 1, 0), (g.Documents, g.Projects, g.LinkCount, Parse("{nodes").Nodes.Count));
+        var loose = Parse("""{"nodes":[3,{"id":"p","degree":null},{"id":"d","degree":"2"}],"links":[null,{"source":"p","target":"d","weight":"x"}],"stats":{"documents":null}}""");
+        Assert.Equal((0, 0.0, 2), (loose.Nodes[1].Degree, Assert.Single(loose.Links).Weight, loose.Documents));
+        Assert.Equal((0, 0), (Parse("[1]").Nodes.Count, Parse("null").Nodes.Count));
     }
 
     [Fact]
@@ -181,14 +184,14 @@ public class MemoryTests
         Assert.Equal("""{"hours":24,"expanded":["App","web"],"hiddenKinds":[],"positions":{"a":{"x":1.5,"y":-2}}}""", json);
         var back = MemoryGraphSession.Parse(json);
         Assert.Equal((24, true, new MemoryGraphPoint(1.5, -2)), (back.Hours, back.Expanded.SetEquals(["APP", "WEB"]), back.Positions.Single().Value));
-        var bad = MemoryGraphSession.Parse("""{"hours":0,"expanded":["",3,"x","X"],"positions":{"p":{"x":1},"q":{"x":1,"y":2}}}""");
+        var bad = MemoryGraphSession.Parse("""{"hours":0,"expanded":["",3,"x","X"],"positions":{"p":{"x":1},"q":{"x":1,"y":2},"r":{"x":"1","y":null}}}""");
         Assert.Equal((null, 1, "q", 0), (bad.Hours, bad.Expanded.Count, bad.Positions.Keys.Single(), MemoryGraphSession.Parse("{").Expanded.Count));
     }
 
     [Fact]
     public void IndexChromeParseSumsCountsAndReadsSyncState()
     {
-        var stats = """{"by_kind":[{"kind":"plan","n":3},{"kind":"","n":9}],"last_indexed_at":"2024-01-01","workspaces":[{"result":{"by_kind":[{"kind":"Plan","n":2}],"last_indexed_at":"2024-03-01"}}]}""";
+        var stats = """{"by_kind":[{"kind":"plan","n":3},{"kind":"","n":9},{"kind":"rule","n":null}],"last_indexed_at":"2024-01-01","workspaces":[{"result":{"by_kind":[{"kind":"Plan","n":2}],"last_indexed_at":"2024-03-01"}}]}""";
         var s = MemoryIndexChrome.Parse(stats, """{"last_success_at":"x","last_error":"HTTP 401 Unauthorized"}""", true);
         Assert.Equal(("blueprints: 0  ·  handoffs: 0  ·  plans: 5  ·  rules: 0", MemoryIndexTone.Error, "Remote sync needs sign-in", false, SyncedLabel("2024-03-01")),
             (s.Counts, s.Tone, s.Detail, s.LocalOnly, s.LastLocalIndex));
@@ -203,7 +206,8 @@ public class MemoryTests
         Assert.Equal("Offline Online Error Offline", string.Join(" ", new[] { (false, "Connected"), (true, "Connected"), (true, "Error"), (true, "connected") }.Select(x => MemoryLink.Caption(MemoryLink.FromSurface(x.Item1, x.Item2)))));
         Assert.Equal("ManageScope SignIn UnlockKeyring", string.Join(" ", new[] { """{"project":"a","memoryReason":"project_unresolved"}""", """{"project":"a","memoryReason":"not_signed_in","memoryState":"Error"}""",
             """{"project":"a","memoryReason":"x","memoryState":"Needs vault unlock"}""" }.Select(j => MemoryRecovery.ForSurface(P(j)).Action)));
-        Assert.Equal((MemoryRecoveryAction.Reauthenticate, MemoryRecoveryAction.Retry), (MemoryRecovery.ForLocalFallback(P("""{"memoryMode":"Team"}""")).Action, MemoryRecovery.ForLocalFallback(P("{}")).Action));
+        Assert.Equal("Reauthenticate Retry Reauthenticate Retry", string.Join(" ", new[] { (true, """{"memoryMode":"Team"}"""), (false, """{"memoryMode":"Team"}"""),
+            (false, """{"memoryReason":"not_signed_in"}"""), (false, "{}") }.Select(x => MemoryRecovery.ForLocalFallback(P(x.Item2), x.Item1).Action)));
     }
 
     [Fact]

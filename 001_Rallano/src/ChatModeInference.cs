@@ -24,7 +24,7 @@ internal static class ChatModeInference
         RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     private static readonly Regex PlanningRequest = new(
-        @"\b(create|draft|write|make|produce|prepare|develop|outline|propose)\s+(?:an?\s+)?(?:implementation\s+|project\s+|migration\s+|rollout\s+)?plan\b|\bplan\s+(?:this|the|our|my|an?\s+)?(?:implementation|migration|rollout|work|change|feature|project)\b|\bplan\s+(?:how|out|for)\b",
+        @"\b(create|draft|write|make|produce|prepare|develop|outline|propose)\s+(?:an?\s+)?(?:implementation\s+|project\s+|migration\s+|rollout\s+)?plan\b|\bplan\s+(?:(?:this|the|our|my|an?)\s+)?(?:implementation|migration|rollout|work|change|feature|project)\b|\bplan\s+(?:how|out|for)\b",
         RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     /// <summary>

@@ -28,11 +28,12 @@ internal static class MemoryRecovery
         ProjectSurfaceModel surface,
         bool teamAuthenticationRequired = false)
     {
-        // Team mode or source forces reauthentication copy even when no auth reason is recorded.
+        // A team-mode or team-source project reads as reauthentication only when team
+        // authentication is what failed; an unreachable service gets the remote-unavailable copy.
         var authenticationRequired =
             teamAuthenticationRequired
-            || surface.MemoryMode == "Team"
-            || surface.MemorySource == "TeamWorkbench"
+            && (surface.MemoryMode == "Team"
+            || surface.MemorySource == "TeamWorkbench")
             || (surface.MemoryReason is "not_signed_in" or "org_unresolved" or "team_unavailable");
 
         if (authenticationRequired)

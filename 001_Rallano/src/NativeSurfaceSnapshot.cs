@@ -64,11 +64,11 @@ internal static class NativeSurfaceSnapshot
         var previous = SelectObject(memory, bitmap);
         try
         {
+            // An early return here still runs the finally block, which releases the DCs and the
+            // bitmap. The screen copy goes first, so what the window prints over it is kept.
+            if (!BitBlt(memory, 0, 0, width, height, screen, 0, 0, SrcCopy)) return null;
             SendMessage(hwnd, WmPrint, memory, new IntPtr(
                 PrintClient | PrintChildren | PrintOwned));
-            // An early return here still runs the finally block, which releases the DCs and the
-            // bitmap.
-            if (!BitBlt(memory, 0, 0, width, height, screen, 0, 0, SrcCopy)) return null;
 
             // checked turns an oversized area into an OverflowException, which the catch below
             // turns into null.

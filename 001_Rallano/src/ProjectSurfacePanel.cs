@@ -128,7 +128,7 @@ internal sealed class ProjectSurfacePanel : StackPanel
                 json, out var ok, out var message);
             // A provider-specific message may arrive with usable partial entries. Present every
             // useful result while retaining the concise provider failure.
-            var partial = ok && message == "Partial failure" ? message : "";
+            var partial = ok ? message : "";
             var failure = ok ? "" : message;
             // The empty-state text appears only for a clean, successful, empty search while search
             // is enabled, so a failure never reads as "no entries".

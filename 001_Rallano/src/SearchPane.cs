@@ -87,8 +87,9 @@ internal sealed class SearchPane : UserControl {
         resultsWrap.Children.Add(_status);
         _results.IsItemClickEnabled = true;
         _results.ItemClick += (_, e) => {
-            // File header items have no SearchHit tag, so clicks on them are ignored.
-            if (e.ClickedItem is not ListViewItem item || item.Tag is not SearchHit hit) return;
+            // A ListViewItem reports its Content as the clicked item, so the hit rides on the row's
+            // text; file header items have no SearchHit tag, so clicks on them are ignored.
+            if (e.ClickedItem is not FrameworkElement { Tag: SearchHit hit }) return;
             HitActivated?.Invoke(hit.Path, hit.Line);
         };
         Grid.SetRow(_results, 1);
@@ -177,7 +178,7 @@ internal sealed class SearchPane : UserControl {
             foreach (JsonElement hit in hits) {
                 string path = hit.TryGetProperty("path", out JsonElement pe) ? pe.GetString() ?? "" : "";
                 // A missing or non-integer line defaults to 1.
-                int line = hit.TryGetProperty("line", out JsonElement le) && le.TryGetInt32(out int ln) ? ln : 1;
+                int line = hit.TryGetProperty("line", out JsonElement le) && le.ValueKind == JsonValueKind.Number && le.TryGetInt32(out int ln) ? ln : 1;
                 string preview = hit.TryGetProperty("preview", out JsonElement pve) ? pve.GetString() ?? "" : "";
                 if (!string.Equals(currentPath, path, StringComparison.OrdinalIgnoreCase)) {
                     currentPath = path;
@@ -185,8 +186,7 @@ internal sealed class SearchPane : UserControl {
                     _results.Items.Add(new ListViewItem { Content = path, IsEnabled = false, Foreground = ThemeColors.Brush(ThemeColors.Amber) });
                 }
                 _results.Items.Add(new ListViewItem {
-                    Content = $"  {line}: {preview}",
-                    Tag = new SearchHit(path, line),
+                    Content = new TextBlock { Text = $"  {line}: {preview}", Tag = new SearchHit(path, line) },
                     Foreground = ThemeColors.Brush(ThemeColors.Text),
                 });
             }
@@ -214,7 +214,7 @@ internal sealed class SearchPane : UserControl {
     }
 
     private void OnResultClick(object sender, ItemClickEventArgs e) {
-        if (e.ClickedItem is not ListViewItem item || item.Tag is not SearchHit hit) return;
+        if (e.ClickedItem is not FrameworkElement { Tag: SearchHit hit }) return;
         HitActivated?.Invoke(hit.Path, hit.Line);
     }
 

@@ -113,9 +113,10 @@ internal sealed class SourceControlPane : UserControl {
         list.IsItemClickEnabled = true;
         list.ItemClick += (_, e) =>
         {
-            // Only rows built by FillList carry a ScmRow tag. Conflict rows open the file; other
-            // rows request a diff, with true meaning the staged list.
-            if (e.ClickedItem is not ListViewItem { Tag: ScmRow row }) return;
+            // The clicked item is the row's text, so the row is found by its Content. Only rows
+            // built by FillList carry a ScmRow tag. Conflict rows open the file; other rows request
+            // a diff, with true meaning the staged list.
+            if (list.Items.OfType<ListViewItem>().FirstOrDefault(i => Equals(i.Content, e.ClickedItem)) is not { Tag: ScmRow row }) return;
             if (conflict) OpenFileRequested?.Invoke(row.Path);
             else DiffRequested?.Invoke(row.Path, !unstaged);
         };
@@ -188,13 +189,13 @@ internal sealed class SourceControlPane : UserControl {
         // still ticks every 5 minutes, so after a failure at t=0 the ticks at 5 and 10 are skipped
         // and the tick at 15 fetches again.
         var age = _fetchFailed ? TimeSpan.FromMinutes(15) : TimeSpan.FromMinutes(5);
-        if (!force && DateTime.UtcNow - _lastFetch < age) return;
+        // The time is stamped when the fetch starts, so a tick one interval later is not skipped
+        // for the time the fetch took; a second of slack covers the timer firing a little early.
+        if (!force && DateTime.UtcNow - _lastFetch < age - TimeSpan.FromSeconds(1)) return;
         _fetching = true;
+        _lastFetch = DateTime.UtcNow;
         try {
             var fetched = await Task.Run(() => NativeCore.GitActionJson("fetch"));
-            // The time is stamped as soon as the fetch call returns. A reply that then fails to
-            // parse still counts as an attempt, and the catch stamps it too.
-            _lastFetch = DateTime.UtcNow;
             var fetchFailed = false;
             if (!string.IsNullOrWhiteSpace(fetched)) {
                 using var doc = JsonDocument.Parse(fetched);
@@ -212,7 +213,6 @@ internal sealed class SourceControlPane : UserControl {
             RefreshStatus(status);
         } catch (Exception exc) {
             _fetchFailed = true;
-            _lastFetch = DateTime.UtcNow;
             _status.Text = exc.Message;
         } finally {
             _fetching = false;
@@ -400,13 +400,15 @@ internal sealed class SourceControlPane : UserControl {
 
     private async void RunAction(string action, string arg1 = "") {
         try {
-            var json = NativeCore.GitActionJson(action, arg1);
+            // The git call runs off the UI thread, so a slow pull or push does not freeze the window.
+            var json = await Task.Run(() => NativeCore.GitActionJson(action, arg1));
             if (!string.IsNullOrWhiteSpace(json)) {
                 using var doc = JsonDocument.Parse(json);
                 if (doc.RootElement.TryGetProperty("ok", out var ok) && ok.ValueKind == JsonValueKind.False) {
                     // When policy demands approval, the same action is sent once more with the
                     // approval marker as an extra argument, but only after the user confirms.
-                    // Cancelling ends the action without changing anything.
+                    // Cancelling ends the action without changing anything but the branch list,
+                    // which is reloaded as after a failure.
                     if (doc.RootElement.TryGetProperty("approval_required", out var req) && req.ValueKind == JsonValueKind.True) {
                         var approve = new ContentDialog {
                             XamlRoot = XamlRoot,
@@ -417,19 +419,21 @@ internal sealed class SourceControlPane : UserControl {
                             DefaultButton = ContentDialogButton.Close
                         };
                         if ((await AppDialog.ShowAsync(approve)) == ContentDialogResult.Primary) {
-                            var approved = NativeCore.GitActionJson(action, arg1, "__rallano_user_approved__");
+                            var approved = await Task.Run(() => NativeCore.GitActionJson(action, arg1, "__rallano_user_approved__"));
                             string msg;
                             if (!string.IsNullOrWhiteSpace(approved)) {
                                 using var approvedDoc = JsonDocument.Parse(approved);
                                 if (approvedDoc.RootElement.TryGetProperty("ok", out var approvedOk) && approvedOk.ValueKind == JsonValueKind.False) {
                                     msg = approvedDoc.RootElement.TryGetProperty("error", out var approvedError) ? approvedError.GetString() ?? "failed" : "failed";
                                     _status.Text = msg;
+                                    LoadBranches();
                                     return;
                                 }
                             }
+                            if (action == "commit") _message.Text = "";
                             // Refreshes without fetching, since only local state changed.
                             await RefreshAsync(false);
-                        }
+                        } else LoadBranches();
                         return;
                     }
                     string err = doc.RootElement.TryGetProperty("error", out var e) ? e.GetString() ?? "failed" : "failed";

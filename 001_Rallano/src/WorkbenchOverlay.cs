@@ -60,9 +60,10 @@ internal sealed class WorkbenchOverlay : Grid
         _list.DoubleTapped += (_, _) => Accept();
         _list.ItemClick += (_, e) =>
         {
-            // Items are added as ListViewItem containers with the OverlayItem in Tag; the direct
-            // cast covers a list filled with bare OverlayItem objects.
-            var item = (e.ClickedItem as ListViewItem)?.Tag as OverlayItem ?? e.ClickedItem as OverlayItem;
+            // Items are added as ListViewItem containers with the OverlayItem in Tag, and a click
+            // reports the container's Content, so the row is found by it; the direct cast covers a
+            // list filled with bare OverlayItem objects.
+            var item = _list.Items.OfType<ListViewItem>().FirstOrDefault(i => i.Content == e.ClickedItem)?.Tag as OverlayItem ?? e.ClickedItem as OverlayItem;
             if (item != null) Complete(item);
         };
         _list.IsItemClickEnabled = true;

@@ -31,20 +31,20 @@ internal static class AppearanceSettings
         SelectTag(themeCombo, prefs.BaseThemeId);
 
         var uiFont = Design.Field("Segoe UI");
-        // Blank preference falls back to the effective theme value, so the field always shows the
-        // font in use.
-        uiFont.Text = prefs.UiFont ?? ThemeManager.Effective.Typography.UiFont;
+        // A field shows only the user's own preference; a blank one keeps the selected theme's
+        // value, so switching themes is not undone by the old theme's values being saved.
+        uiFont.Text = prefs.UiFont ?? "";
         var monoFont = Design.Field("Cascadia Mono");
-        monoFont.Text = prefs.MonoFont ?? ThemeManager.Effective.Typography.MonoFont;
+        monoFont.Text = prefs.MonoFont ?? "";
         var editorFont = Design.Field("Cascadia Mono");
-        editorFont.Text = prefs.EditorFont ?? ThemeManager.Effective.Typography.EditorFont;
+        editorFont.Text = prefs.EditorFont ?? "";
 
         // NumberBox clamps typed values to Minimum..Maximum, so a stored size outside 10..24 is
         // shown clamped.
         var baseSize = new NumberBox
         {
             Minimum = 10, Maximum = 24,
-            Value = prefs.BaseFontSize ?? ThemeManager.Effective.Typography.FontSizeMd,
+            Value = prefs.BaseFontSize ?? double.NaN,
             SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Compact,
         };
         var editorSize = new NumberBox
@@ -55,20 +55,20 @@ internal static class AppearanceSettings
         var lineHeight = new NumberBox
         {
             Minimum = 16, Maximum = 36,
-            Value = prefs.LineHeightProse ?? ThemeManager.Effective.Typography.LineHeightProse,
+            Value = prefs.LineHeightProse ?? double.NaN,
             SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Compact,
         };
         var paragraph = new NumberBox
         {
             Minimum = 0, Maximum = 24,
-            Value = prefs.ParagraphSpacing ?? ThemeManager.Effective.Typography.ParagraphSpacingDefault,
+            Value = prefs.ParagraphSpacing ?? double.NaN,
             SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Compact,
         };
 
         var accentPrimary = Design.Field("#E69405");
-        accentPrimary.Text = prefs.AccentPrimaryHex ?? Hex(ThemeManager.Colors.AccentPrimary);
+        accentPrimary.Text = prefs.AccentPrimaryHex ?? "";
         var accentSecondary = Design.Field("#2DD4BF");
-        accentSecondary.Text = prefs.AccentSecondaryHex ?? Hex(ThemeManager.Colors.AccentSecondary);
+        accentSecondary.Text = prefs.AccentSecondaryHex ?? "";
 
         // Empty until an apply finds contrast issues; it keeps the Attention brush current at
         // build time and does not follow later theme changes.
@@ -169,9 +169,4 @@ internal static class AppearanceSettings
     /// "Consolas".
     /// </summary>
     private static string? NullIfBlank(string? s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
-
-    /// <summary>
-    /// Alpha is dropped: opaque orange (255,230,148,5) gives "#E69405".
-    /// </summary>
-    private static string Hex(Windows.UI.Color c) => $"#{c.R:X2}{c.G:X2}{c.B:X2}";
 }
