@@ -86,12 +86,7 @@ internal sealed class SearchPane : UserControl {
         Grid.SetRow(_status, 0);
         resultsWrap.Children.Add(_status);
         _results.IsItemClickEnabled = true;
-        _results.ItemClick += (_, e) => {
-            // A ListViewItem reports its Content as the clicked item, so the hit rides on the row's
-            // text; file header items have no SearchHit tag, so clicks on them are ignored.
-            if (e.ClickedItem is not FrameworkElement { Tag: SearchHit hit }) return;
-            HitActivated?.Invoke(hit.Path, hit.Line);
-        };
+        _results.ItemClick += OnResultClick;
         Grid.SetRow(_results, 1);
         resultsWrap.Children.Add(_results);
         Grid.SetRow(resultsWrap, 4);
@@ -214,6 +209,8 @@ internal sealed class SearchPane : UserControl {
     }
 
     private void OnResultClick(object sender, ItemClickEventArgs e) {
+        // A ListViewItem reports its Content as the clicked item, so the hit rides on the row's
+        // text; file header items have no SearchHit tag, so clicks on them are ignored.
         if (e.ClickedItem is not FrameworkElement { Tag: SearchHit hit }) return;
         HitActivated?.Invoke(hit.Path, hit.Line);
     }

@@ -113,10 +113,9 @@ internal sealed class SourceControlPane : UserControl {
         list.IsItemClickEnabled = true;
         list.ItemClick += (_, e) =>
         {
-            // The clicked item is the row's text, so the row is found by its Content. Only rows
-            // built by FillList carry a ScmRow tag. Conflict rows open the file; other rows request
-            // a diff, with true meaning the staged list.
-            if (list.Items.OfType<ListViewItem>().FirstOrDefault(i => Equals(i.Content, e.ClickedItem)) is not { Tag: ScmRow row }) return;
+            // A click reports the row's Content, so FillList tags it as well as the row. Conflict
+            // rows open the file; other rows request a diff, with true meaning the staged list.
+            if (e.ClickedItem is not FrameworkElement { Tag: ScmRow row }) return;
             if (conflict) OpenFileRequested?.Invoke(row.Path);
             else DiffRequested?.Invoke(row.Path, !unstaged);
         };
@@ -390,9 +389,10 @@ internal sealed class SourceControlPane : UserControl {
             // Entries without a path are dropped, so the section counts only include rows that can
             // be acted on.
             if (string.IsNullOrWhiteSpace(path)) continue;
+            var row = new ScmRow(path);
             list.Items.Add(new ListViewItem {
-                Content = status + "  " + path,
-                Tag = new ScmRow(path),
+                Content = new TextBlock { Text = status + "  " + path, Tag = row },
+                Tag = row,
                 Foreground = ThemeColors.Brush(ThemeColors.Text)
             });
         }

@@ -60,10 +60,9 @@ internal sealed class WorkbenchOverlay : Grid
         _list.DoubleTapped += (_, _) => Accept();
         _list.ItemClick += (_, e) =>
         {
-            // Items are added as ListViewItem containers with the OverlayItem in Tag, and a click
-            // reports the container's Content, so the row is found by it; the direct cast covers a
-            // list filled with bare OverlayItem objects.
-            var item = _list.Items.OfType<ListViewItem>().FirstOrDefault(i => i.Content == e.ClickedItem)?.Tag as OverlayItem ?? e.ClickedItem as OverlayItem;
+            // A click reports the ListViewItem's Content, whose Tag holds the OverlayItem as the
+            // container's does; the direct cast covers a list filled with bare OverlayItem objects.
+            var item = (e.ClickedItem as FrameworkElement)?.Tag as OverlayItem ?? e.ClickedItem as OverlayItem;
             if (item != null) Complete(item);
         };
         _list.IsItemClickEnabled = true;
@@ -117,7 +116,7 @@ internal sealed class WorkbenchOverlay : Grid
         foreach (var item in items)
         {
             var primary = new TextBlock { Text = item.Title, FontSize = 13, Foreground = ThemeColors.Brush(ThemeColors.Text), TextTrimming = TextTrimming.CharacterEllipsis };
-            var grid = new Grid { ColumnSpacing = 8 };
+            var grid = new Grid { ColumnSpacing = 8, Tag = item };
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             var stack = new StackPanel { Spacing = 2 };
