@@ -28,12 +28,12 @@ internal static class AgentAugmentationsPane
         var enabled = new ToggleSwitch { IsOn = jev.Enabled, OnContent = "On", OffContent = "Off", MinWidth = 0, HorizontalAlignment = HorizontalAlignment.Left };
         AutomationProperties.SetName(enabled, "Jev enabled");
 
-        var reference = Credential(jev.CredentialRef, vault.Item2);
+        var reference = Credential(jev.CredentialRef, vault.Names);
         // Any stored mode other than "assist" selects Observe, the first item.
         var mode = new ComboBox { SelectedIndex = jev.Mode == "assist" ? 1 : 0 };
         mode.Items.Add("Observe — record recommendations only");
         mode.Items.Add("Assist — allow high-confidence routing");
-        string Reference() => AgentAugmentationPolicy.DisplayReference(reference.Item2());
+        string Reference() => AgentAugmentationPolicy.DisplayReference(reference.Read());
         string Mode() => mode.SelectedIndex == 1 ? "assist" : "observe";
         void Message(string text, Color color)
         {
@@ -59,7 +59,7 @@ internal static class AgentAugmentationsPane
             // An empty reference means nothing was typed or picked; this is checked before the
             // keyring state so the more basic problem is reported first.
             if (Reference().Length == 0) { Message("Choose a Keyring credential first.", Colors.IndianRed); return; }
-            if (!vault.Item1) { Message("Unlock the app keyring in Settings → Security before testing.", Colors.IndianRed); return; }
+            if (!vault.Unlocked) { Message("Unlock the app keyring in Settings → Security before testing.", Colors.IndianRed); return; }
             // Passes null so the test run saves the reference and mode but leaves the stored
             // on/off state as it was; the switch is only forced on after a successful test.
             if (!Save(null, Reference(), Mode(), jev.Model, out var error)) { Message(error, Colors.IndianRed); return; }
@@ -88,7 +88,7 @@ internal static class AgentAugmentationsPane
         yield return Design.SettingsCard(
             Design.SettingsRow("Jev", "Decision augmentation for agent workflows — routing, classification, completion checks, and confidence scoring.", Header(status, dot, jev.Detail)),
             Design.SettingsRow("Enabled", "Off until a credential is configured and a connection test succeeds.", enabled),
-            Design.SettingsRow("Keyring credential", vault.Item1 ? "Reference to a Keyring item. The value stays in the vault and is never sent to the agent." : "The app keyring is locked. Unlock it in Settings → Security to test the connection.", reference.Item1),
+            Design.SettingsRow("Keyring credential", vault.Unlocked ? "Reference to a Keyring item. The value stays in the vault and is never sent to the agent." : "The app keyring is locked. Unlock it in Settings → Security to test the connection.", reference.Control),
             Design.SettingsRow("Model", "Fixed for this release.", Design.MonoValue(jev.Model)),
             Design.SettingsRow("", "", advanced),
             Design.SettingsRow("", "", details));
@@ -103,7 +103,7 @@ internal static class AgentAugmentationsPane
         row.Children.Add(new TextBlock { Text = status, FontSize = 13, Foreground = ThemeColors.Brush(ThemeColors.Secondary), VerticalAlignment = VerticalAlignment.Center });
         var panel = new StackPanel { Spacing = 2 }; panel.Children.Add(row); if (detail.Length > 0) panel.Children.Add(Design.Caption(detail)); return panel;
     }
-    private static (FrameworkElement, Func<string>) Credential(string current, IReadOnlyList<string> names)
+    private static (FrameworkElement Control, Func<string> Read) Credential(string current, IReadOnlyList<string> names)
     {
         // With no names to list (keyring locked or empty), a free-text field keeps the current
         // reference editable.
@@ -156,7 +156,7 @@ internal static class AgentAugmentationsPane
         return new(false, "", "jev-latest", "observe", "not_configured", "");
     }
     private sealed record Jev(bool Enabled, string CredentialRef, string Model, string Mode, string Status, string Detail);
-    private static (bool, IReadOnlyList<string>) Vault()
+    private static (bool Unlocked, IReadOnlyList<string> Names) Vault()
     {
         try
         {

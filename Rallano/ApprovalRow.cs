@@ -42,10 +42,10 @@ namespace Rallano
                 ToolName = Str(item, "toolName"),
                 Preview = Str(item, "preview"),
                 Arguments = Str(item, "arguments"),
-                ArgumentsOmitted = item.TryGetProperty("argumentsOmitted", out var oe) && oe.ValueKind == JsonValueKind.Number && oe.TryGetInt32(out var o) ? o : 0,
-                JobScopeAvailable = item.TryGetProperty("jobScopeAvailable", out var jse)
-                                    && jse.ValueKind == JsonValueKind.True,
-                Waiting = item.TryGetProperty("waiting", out var we) && we.ValueKind == JsonValueKind.True,
+                ArgumentsOmitted = item.TryGetProperty("argumentsOmitted", out var omitted) && omitted.ValueKind == JsonValueKind.Number && omitted.TryGetInt32(out var count) ? count : 0,
+                JobScopeAvailable = item.TryGetProperty("jobScopeAvailable", out var jobScope)
+                                    && jobScope.ValueKind == JsonValueKind.True,
+                Waiting = item.TryGetProperty("waiting", out var waiting) && waiting.ValueKind == JsonValueKind.True,
             };
         }
 

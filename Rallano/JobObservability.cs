@@ -92,9 +92,9 @@ internal sealed class JobMetricView
     private static Dictionary<string, int> ToolsOf(JsonElement item)
     {
         var tools = new Dictionary<string, int>(StringComparer.Ordinal);
-        if (!item.TryGetProperty("tools", out var object_value)
-            || object_value.ValueKind != JsonValueKind.Object) return tools;
-        foreach (var property in object_value.EnumerateObject())
+        if (!item.TryGetProperty("tools", out var toolsElement)
+            || toolsElement.ValueKind != JsonValueKind.Object) return tools;
+        foreach (var property in toolsElement.EnumerateObject())
         {
             // Only positive whole counts are kept; zero, negative, fractional or non-numeric
             // entries are dropped, so a tool never shows with a count of 0.
@@ -206,12 +206,12 @@ internal static class JobObservability
             volume.Add(Compact(metrics.TotalTokens!.Value) + (complete ? " provider tokens" : " provider tokens · partial"));
         if (volume.Count > 0) lines.Add(string.Join(" · ", volume));
 
-        var file_work = new List<string>();
-        if (metrics.FileReads > 0) file_work.Add(metrics.FileReads == 1 ? "1 read" : $"{metrics.FileReads} reads");
-        if (metrics.FileEdits > 0) file_work.Add(metrics.FileEdits == 1 ? "1 edit" : $"{metrics.FileEdits} edits");
-        if (metrics.FilesChanged > 0) file_work.Add(metrics.FilesChanged == 1 ? "1 file changed" : $"{metrics.FilesChanged} files changed");
-        if (metrics.SubAgents > 0) file_work.Add(metrics.SubAgents == 1 ? "1 sub-agent" : $"{metrics.SubAgents} sub-agents");
-        if (file_work.Count > 0) lines.Add(string.Join(" · ", file_work));
+        var fileWork = new List<string>();
+        if (metrics.FileReads > 0) fileWork.Add(metrics.FileReads == 1 ? "1 read" : $"{metrics.FileReads} reads");
+        if (metrics.FileEdits > 0) fileWork.Add(metrics.FileEdits == 1 ? "1 edit" : $"{metrics.FileEdits} edits");
+        if (metrics.FilesChanged > 0) fileWork.Add(metrics.FilesChanged == 1 ? "1 file changed" : $"{metrics.FilesChanged} files changed");
+        if (metrics.SubAgents > 0) fileWork.Add(metrics.SubAgents == 1 ? "1 sub-agent" : $"{metrics.SubAgents} sub-agents");
+        if (fileWork.Count > 0) lines.Add(string.Join(" · ", fileWork));
         return lines;
     }
 
@@ -229,9 +229,9 @@ internal static class JobObservability
             lines.Add("Provider total / edit operation  " + Compact(metrics.TotalTokens!.Value / metrics.FileEdits));
         // The cached count must lie between 0 and the input count, so uncached input is never
         // negative; 10,000 input with 4,000 cached over 3 edits gives 2,000, shown as "2.0k".
-        if (complete && metrics.InputTokens is { } iv && metrics.CachedTokens is { } cv
-                      && cv >= 0 && cv <= iv && metrics.FileEdits > 0)
-            lines.Add("Uncached input / edit operation  " + Compact((iv - cv) / metrics.FileEdits));
+        if (complete && metrics.InputTokens is { } input && metrics.CachedTokens is { } cached
+                      && cached >= 0 && cached <= input && metrics.FileEdits > 0)
+            lines.Add("Uncached input / edit operation  " + Compact((input - cached) / metrics.FileEdits));
         // The ratio needs both counts; reads with no edits show nothing rather than "n : 0".
         if (metrics.FileReads > 0 && metrics.FileEdits > 0)
             lines.Add($"Read : write  {metrics.FileReads} : {metrics.FileEdits}");

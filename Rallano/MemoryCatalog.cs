@@ -86,7 +86,7 @@ internal static class MemoryCatalog
     public static IReadOnlyList<string> Roots(
         IEnumerable<string>? projectRoots, IEnumerable<string>? knowledgePaths)
     {
-        var set = new List<string>();
+        var roots = new List<string>();
         void Add(string? path)
         {
             if (string.IsNullOrWhiteSpace(path))
@@ -102,11 +102,11 @@ internal static class MemoryCatalog
                 var full = Path.GetFullPath(path);
                 // Duplicates are compared case-insensitively on the full path, so the first
                 // spelling of a folder wins and keeps its position.
-                if (set.Exists(existing => string.Equals(existing, full, StringComparison.OrdinalIgnoreCase)))
+                if (roots.Exists(existing => string.Equals(existing, full, StringComparison.OrdinalIgnoreCase)))
                 {
                     return;
                 }
-                set.Add(full);
+                roots.Add(full);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
                 or ArgumentException or NotSupportedException) { }
@@ -148,7 +148,7 @@ internal static class MemoryCatalog
                     or ArgumentException) { }
             }
         }
-        return set;
+        return roots;
     }
 
     public static IReadOnlyList<MemoryDocument> Scan(IEnumerable<string> roots)
@@ -626,12 +626,12 @@ internal static class MemoryCatalog
         const string EndMarker = "\n---";
         // The search starts after the opening dashes so the closing fence is found. Without a
         // closing fence the text is returned unchanged.
-        var open = body.IndexOf(EndMarker, StartMarker.Length, StringComparison.Ordinal);
-        if (open < 0)
+        var closing = body.IndexOf(EndMarker, StartMarker.Length, StringComparison.Ordinal);
+        if (closing < 0)
         {
             return body;
         }
-        var afterFence = open + EndMarker.Length;
+        var afterFence = closing + EndMarker.Length;
         // CRLF and LF line endings after the closing fence are both consumed.
         if (afterFence < body.Length && body[afterFence] == '\r')
         {

@@ -179,7 +179,7 @@ internal static class MemoryIndexChrome
         string? lastSuccess = null;
         string? lastStarted = null;
         string? lastError = null;
-        var localOnly = false;
+        var lastResultLocalOnly = false;
 
         // Second pass over the same stats for timestamps, run only after the first pass has set
         // reachable.
@@ -249,7 +249,7 @@ internal static class MemoryIndexChrome
                 {
                     // An "error" member that is absent or JSON null counts as no error; any other
                     // value, even false or an empty string, counts as an error.
-                    localOnly = !index.TryGetProperty("error", out var erroredLeg)
+                    lastResultLocalOnly = !index.TryGetProperty("error", out var erroredLeg)
                         || erroredLeg.ValueKind is JsonValueKind.Null or JsonValueKind.Undefined;
                 }
             }
@@ -264,8 +264,8 @@ internal static class MemoryIndexChrome
         var tone = Tone(reachable, running, lastError);
         // Local-only when nothing has ever reached the shared index and either the last result was
         // local-only or stats text was supplied.
-        var localOnly_ = string.IsNullOrWhiteSpace(lastSuccess)
-            && (localOnly || !string.IsNullOrWhiteSpace(statsJson));
+        var localOnly = string.IsNullOrWhiteSpace(lastSuccess)
+            && (lastResultLocalOnly || !string.IsNullOrWhiteSpace(statsJson));
         var errorText = string.IsNullOrWhiteSpace(lastError) ? "" : lastError;
         // 401 means "no usable Rallano session", not "remote Memory is broken."
         if (errorText.Contains("401 Unauthorized", StringComparison.OrdinalIgnoreCase))
@@ -278,7 +278,7 @@ internal static class MemoryIndexChrome
             Tone = tone,
             LastLocalIndex = SyncedLabel(lastStarted ?? lastIndexed),
             LastSharedIndex = SyncedLabel(lastSuccess),
-            LocalOnly = localOnly_,
+            LocalOnly = localOnly,
             Counts = CountsLine(counts),
             HasLocalData = counts.Values.Any(value => value > 0),
             Detail = errorText,

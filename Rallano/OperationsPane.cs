@@ -61,9 +61,9 @@ sealed class OperationsPane : UserControl
                     if (section.TryGetProperty("cache", out var cache) &&
                         section.TryGetProperty("refreshed_at", out var refreshed))
                     {
-                        var pointer = refreshed.GetString();
-                        if (!string.IsNullOrWhiteSpace(pointer))
-                            _body.Children.Add(Design.Caption((cache.GetString() ?? "cached") + " · " + pointer));
+                        var refreshedAt = refreshed.GetString();
+                        if (!string.IsNullOrWhiteSpace(refreshedAt))
+                            _body.Children.Add(Design.Caption((cache.GetString() ?? "cached") + " · " + refreshedAt));
                     }
                     if (section.TryGetProperty("handoffs", out var handoffs))
                         foreach (var handoff in handoffs.EnumerateArray())
@@ -159,10 +159,10 @@ sealed class OperationsPane : UserControl
         var title = item.TryGetProperty("title", out var t) ? t.GetString() ?? "" : "";
         var source = item.TryGetProperty("source", out var s) ? s.GetString() ?? "" : "";
         var count = item.TryGetProperty("event_count", out var c) ? c.GetString() ?? "" : "";
-        var box = item.TryGetProperty("environment", out var b) ? b.GetString() ?? "" : "";
+        var environment = item.TryGetProperty("environment", out var e) ? e.GetString() ?? "" : "";
         var value = title;
         if (!string.IsNullOrWhiteSpace(count)) value += "  " + count;
-        if (!string.IsNullOrWhiteSpace(box)) value += "  " + box;
+        if (!string.IsNullOrWhiteSpace(environment)) value += "  " + environment;
         if (!string.IsNullOrWhiteSpace(source)) value += "  " + source;
         return string.IsNullOrWhiteSpace(value) ? "Item" : value;
     }

@@ -160,11 +160,11 @@ internal static class PluginDetailView {
         // field's accessible name ends in "reference", so screen readers announce a reference
         // rather than a raw secret.
         if (connection.Open && connection.Fields.Count > 0) {
-            var values = new Dictionary<string, TextBox>();
+            var fieldBoxes = new Dictionary<string, TextBox>();
             foreach (var field in connection.Fields) {
                 var box = Design.Field(field.Label + (field.Required ? " (required)" : ""));
                 AutomationProperties.SetName(box, field.Label + (field.Secret ? " reference" : ""));
-                values[field.Id] = box;
+                fieldBoxes[field.Id] = box;
                 stack.Children.Add(box);
             }
             var form = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
@@ -172,7 +172,7 @@ internal static class PluginDetailView {
             // current text of every box is sent. Keys are field ids; a duplicate id keeps only the
             // last box, because the indexer overwrites. Apply sends only the connection id and
             // none of these values.
-            form.Children.Add(Design.GhostButton("Test", () => callbacks.TestConnection(connection, values.ToDictionary(item => item.Key, item => item.Value.Text ?? "")), 28));
+            form.Children.Add(Design.GhostButton("Test", () => callbacks.TestConnection(connection, fieldBoxes.ToDictionary(item => item.Key, item => item.Value.Text ?? "")), 28));
             form.Children.Add(Design.PrimaryButton("Apply", () => callbacks.ApplyConnection(connection.Id), 28));
             stack.Children.Add(form);
         }
@@ -304,12 +304,12 @@ internal static class PluginDetailView {
         // end, only in the Ready state, where HeroAction shows no button. In other states the hero
         // button or nothing stands for it, so Primary never shows twice. Blank entries are dropped
         // before any button is made.
-        var otherActions = model.Actions.Where(action => !string.IsNullOrWhiteSpace(action) && action != model.Primary).ToArray();
+        var managementActions = model.Actions.Where(action => !string.IsNullOrWhiteSpace(action) && action != model.Primary).ToArray();
         if (!string.IsNullOrWhiteSpace(model.Primary) && model.OperationalState == PluginOperationalState.Ready)
-            otherActions = otherActions.Append(model.Primary).ToArray();
-        if (otherActions.Length > 0) {
+            managementActions = managementActions.Append(model.Primary).ToArray();
+        if (managementActions.Length > 0) {
             stack.Children.Add(new TextBlock { Text = "Plugin management", FontWeight = FontWeights.SemiBold, Foreground = ThemeColors.Brush(ThemeColors.Text) });
-            foreach (var action in otherActions) {
+            foreach (var action in managementActions) {
                 var button = Design.GhostButton(action, () => callbacks.RunAction(action), 28);
                 button.HorizontalAlignment = HorizontalAlignment.Left;
                 stack.Children.Add(button);

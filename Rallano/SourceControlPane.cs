@@ -22,7 +22,7 @@ internal sealed class SourceControlPane : UserControl {
     private sealed record BranchChoice(string Name, bool Remote, string CurrentLabel) { public override string ToString() => CurrentLabel; }
     private readonly Button _pull;
     private readonly Button _push;
-    private readonly DispatcherTimer _remote = new() { Interval = TimeSpan.FromMinutes(5) };
+    private readonly DispatcherTimer _remoteTimer = new() { Interval = TimeSpan.FromMinutes(5) };
     private readonly SourceControlSelection _selection = new("");
     private bool _loading, _fetching, _fetchFailed;
     private string _remoteNote = "";
@@ -66,9 +66,8 @@ internal sealed class SourceControlPane : UserControl {
         var leftActions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         leftActions.Children.Add(Design.GhostButton("Refresh", () => RefreshAsync()));
         leftActions.Children.Add(_pull);
-        var fetchRow = leftActions;
-        Grid.SetRow(fetchRow, 2);
-        root.Children.Add(fetchRow);
+        Grid.SetRow(leftActions, 2);
+        root.Children.Add(leftActions);
 
         // 3 分支
         var branchBox = new StackPanel { Spacing = 4 };
@@ -98,8 +97,8 @@ internal sealed class SourceControlPane : UserControl {
 
          // Unforced checks only run while the pane is visible. CheckRemoteAsync still applies its
          // own age limit on top of the timer interval.
-         _remote.Tick += (_, _) => { if (Visibility == Visibility.Visible) CheckRemoteAsync(force: false); };
-        _remote.Start();
+        _remoteTimer.Tick += (_, _) => { if (Visibility == Visibility.Visible) CheckRemoteAsync(force: false); };
+        _remoteTimer.Start();
 
         Content = root;
     }

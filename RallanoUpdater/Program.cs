@@ -3,7 +3,7 @@ using System.Diagnostics;
 namespace RallanoUpdater;
 
 /// <summary>
-/// Double-click-installer for Rallano CMA-700. Waits for the host Pico.exe to
+/// Double-click-installer for Rallano. Waits for the host Pico.exe to
 /// exit, then launches the MSI so the installer's own upgrade rules decide
 /// upgrade vs fresh install. Relaunches the installed Pico.exe after msiexec
 /// returns.
@@ -164,5 +164,5 @@ internal static class Program
     /// Returns null when a flag is the last argument. Otherwise it advances i past the value, so a
     /// value such as a path is never read as a flag.
     /// </summary>
-    private static string? Next(string[] a, ref int i) => (i + 1 < a.Length) ? a[++i] : null;
+    private static string? Next(string[] args, ref int i) => (i + 1 < args.Length) ? args[++i] : null;
 }

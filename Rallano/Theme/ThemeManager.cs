@@ -61,7 +61,7 @@ internal static class ThemeManager
     private static ThemeDefinition Build(ThemePreferences prefs)
     {
         var baseTheme = ThemeRegistry.Get(prefs.BaseThemeId) ?? ThemeRegistry.Get(ThemeRegistry.DefaultId)!;
-        var type = baseTheme.Typography;
+        var typography = baseTheme.Typography;
         return new ThemeDefinition
         {
             Id = baseTheme.Id,
@@ -71,16 +71,16 @@ internal static class ThemeManager
             Colors = WithAccents(baseTheme.Colors, ParseHex(prefs.AccentPrimaryHex), ParseHex(prefs.AccentSecondaryHex)),
             Typography = new ThemeTypography
             {
-                UiFont = prefs.UiFont ?? type.UiFont,
-                MonoFont = prefs.MonoFont ?? type.MonoFont,
-                EditorFont = prefs.EditorFont ?? type.EditorFont,
-                FontSizeXs = type.FontSizeXs,
-                FontSizeSm = type.FontSizeSm,
-                FontSizeMd = prefs.BaseFontSize ?? type.FontSizeMd,
-                FontSizeLg = type.FontSizeLg,
-                FontSizeXl = type.FontSizeXl,
-                LineHeightProse = prefs.LineHeightProse ?? type.LineHeightProse,
-                ParagraphSpacingDefault = prefs.ParagraphSpacing ?? type.ParagraphSpacingDefault,
+                UiFont = prefs.UiFont ?? typography.UiFont,
+                MonoFont = prefs.MonoFont ?? typography.MonoFont,
+                EditorFont = prefs.EditorFont ?? typography.EditorFont,
+                FontSizeXs = typography.FontSizeXs,
+                FontSizeSm = typography.FontSizeSm,
+                FontSizeMd = prefs.BaseFontSize ?? typography.FontSizeMd,
+                FontSizeLg = typography.FontSizeLg,
+                FontSizeXl = typography.FontSizeXl,
+                LineHeightProse = prefs.LineHeightProse ?? typography.LineHeightProse,
+                ParagraphSpacingDefault = prefs.ParagraphSpacing ?? typography.ParagraphSpacingDefault,
             },
             Spacing = baseTheme.Spacing,
             Geometry = baseTheme.Geometry,

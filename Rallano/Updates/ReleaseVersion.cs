@@ -34,8 +34,8 @@ internal static class ReleaseVersion
     {
         // When either side is unparseable, no update is reported. The comparison is numeric, so
         // 1.10 beats 1.9, and 1.2 ranks below 1.2.0.
-        if (!TryParse(latest, out Version a) || !TryParse(current, out Version b)) return false;
-        return a > b;
+        if (!TryParse(latest, out Version latestVersion) || !TryParse(current, out Version currentVersion)) return false;
+        return latestVersion > currentVersion;
     }
 
     /// <summary>True for -dev informational builds.</summary>
