@@ -193,12 +193,12 @@ sealed class EstateView : UserControl
     {
         // Collect the ticked ids before clearing, so a rebind keeps each project's tick. Ids no
         // longer in the model are dropped.
-        var checked_ = new System.Collections.Generic.List<string>();
+        var checkedIds = new System.Collections.Generic.List<string>();
         foreach (var child in _skillMembers.Children)
-            if (child is CheckBox check && check.IsChecked == true && check.Tag as string is { } id) checked_.Add(item: id);
+            if (child is CheckBox check && check.IsChecked == true && check.Tag as string is { } id) checkedIds.Add(id);
         _skillMembers.Children.Clear();
         foreach (var row in _model.Rows)
-            _skillMembers.Children.Add(new CheckBox { Content = row.DisplayName, Tag = row.ProjectId, IsChecked = checked_.Contains(row.ProjectId) });
+            _skillMembers.Children.Add(new CheckBox { Content = row.DisplayName, Tag = row.ProjectId, IsChecked = checkedIds.Contains(row.ProjectId) });
     }
     void FillArchetypeProjects()
     {
@@ -244,22 +244,22 @@ sealed class EstateView : UserControl
         // Release-set skills ignore the checkboxes and the scope box. They take the ids of the
         // selected release set and always report scope "selected". With no release set selected,
         // the payload is {"projectIds":[]}.
-        if (action.EndsWith(value: "-release-set", comparisonType: StringComparison.Ordinal))
+        if (action.EndsWith("-release-set", StringComparison.Ordinal))
         {
-            var selected = _releaseSets.Sets.FirstOrDefault(predicate: set => set.Id == _selectedReleaseId);
+            var selected = _releaseSets.Sets.FirstOrDefault(set => set.Id == _selectedReleaseId);
             if (selected is not null) ids.AddRange(collection: selected.ProjectIds);
             scope = "selected";
         }
         else
         {
             foreach (var child in _skillMembers.Children)
-                if (child is CheckBox check && check.IsChecked == true && check.Tag as string is { Length: > 0 } id) ids.Add(item: id);
+                if (child is CheckBox check && check.IsChecked == true && check.Tag as string is { Length: > 0 } id) ids.Add(id);
         }
         var quoted = new System.Collections.Generic.List<string>();
         // Backslashes must be escaped before quotes. Otherwise the backslash added for a quote
         // would be doubled. For example, a"b becomes "a\"b".
-        foreach (var id in ids) quoted.Add(item: "\"" + id.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"");
-        var data = "{\"projectIds\":[" + string.Join(separator: ",", values: quoted) + "]}";
+        foreach (var id in ids) quoted.Add("\"" + id.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"");
+        var data = "{\"projectIds\":[" + string.Join(",", quoted) + "]}";
         // The marker joins action, scope, group id and the JSON payload with "|". The ids appear
         // in panel child order, so the same set of projects always gives the same string.
         var marker = action + "|" + scope + "|" + _selectedGroupId + "|" + data;
@@ -305,12 +305,12 @@ sealed class EstateView : UserControl
         var name = _releaseName.Text ?? "";
         var unique = new System.Collections.Generic.List<string>();
         foreach (var row in _model.Rows)
-            if (row.ProjectId.Length > 0 && !unique.Contains(item: row.ProjectId)) unique.Add(item: row.ProjectId);
+            if (row.ProjectId.Length > 0 && !unique.Contains(row.ProjectId)) unique.Add(row.ProjectId);
         var ids = new System.Collections.Generic.List<string>();
-        foreach (var id in unique) ids.Add(item: "\"" + id.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"");
+        foreach (var id in unique) ids.Add("\"" + id.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"");
         // Every non-empty project id in the model goes into the set once, whatever group or filter
         // is showing. The required checks are always git, build and test.
-        var data = "{\"name\":\"" + name.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\",\"projectIds\":[" + string.Join(separator: ",", values: ids) + "],\"requiredChecks\":[\"git\",\"build\",\"test\"]}";
+        var data = "{\"name\":\"" + name.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\",\"projectIds\":[" + string.Join(",", ids) + "],\"requiredChecks\":[\"git\",\"build\",\"test\"]}";
         ReleaseCommand?.Invoke(this, ("create", data));
     }
 
@@ -343,7 +343,7 @@ sealed class EstateView : UserControl
         // Kept equal to the combo's group id here and in OnGroupChanged.
         MemorySearchScope.SelectedGroupId = _selectedGroupId;
         _groups.SelectionChanged += OnGroupChanged;
-        var selectedGroup = _groupSet.Groups.FirstOrDefault(predicate: group => group.Id == _selectedGroupId);
+        var selectedGroup = _groupSet.Groups.FirstOrDefault(group => group.Id == _selectedGroupId);
         // With the sentinel selected, the name and description boxes keep whatever text they held.
         if (selectedGroup is not null) { _groupName.Text = selectedGroup.Name; _groupDescription.Text = selectedGroup.Description; }
         FillMemberChecks();
@@ -353,7 +353,7 @@ sealed class EstateView : UserControl
     {
         _selectedGroupId = (_groups.SelectedItem as ComboBoxItem)?.Tag as string ?? "";
         MemorySearchScope.SelectedGroupId = _selectedGroupId;
-        var group = _groupSet.Groups.FirstOrDefault(predicate: group => group.Id == _selectedGroupId);
+        var group = _groupSet.Groups.FirstOrDefault(group => group.Id == _selectedGroupId);
         if (group is not null) { _groupName.Text = group.Name; _groupDescription.Text = group.Description; }
         FillMemberChecks();
         Paint();
@@ -386,7 +386,7 @@ sealed class EstateView : UserControl
             {
                 Content = row.DisplayName,
                 Tag = row.ProjectId,
-                IsChecked = members is not null && members.Any(predicate: id => id == row.ProjectId),
+                IsChecked = members is not null && members.Any(id => id == row.ProjectId),
                 Foreground = ThemeColors.Brush(ThemeColors.Text),
             });
     }
@@ -396,7 +396,7 @@ sealed class EstateView : UserControl
         if (action != "create" && _selectedGroupId.Length == 0) { _groupError.Text = "Select a group"; return; }
         var ids = new System.Collections.Generic.List<string>();
         foreach (var child in _members.Children)
-            if (child is CheckBox check && check.IsChecked == true && check.Tag is string id && id.Length > 0) ids.Add(item: id);
+            if (child is CheckBox check && check.IsChecked == true && check.Tag is string id && id.Length > 0) ids.Add(id);
         // Unlike the skill and release payloads, this one goes through JsonSerializer. For
         // "create", id is sent as it stands, which may be empty.
         var data = System.Text.Json.JsonSerializer.Serialize(
@@ -446,18 +446,18 @@ sealed class EstateView : UserControl
         // Builds the second line under the name. For example, Maintenance "ok" with no observed
         // time gives "ok", and Archetype "lib" then gives "lib · ok".
         var maintenance = row.MaintenanceObservedAt.Length == 0 ? row.Maintenance : row.Maintenance + " · " + row.MaintenanceObservedAt;
-        var name = row.Archetype.Length == 0 ? maintenance : row.Archetype + " · " + maintenance;
+        var secondLine = row.Archetype.Length == 0 ? maintenance : row.Archetype + " · " + maintenance;
         // NaN lets the row grow to fit the two-line name cell. MinHeight keeps one-line rows at
         // 32.
-        grid.Height = name.Length > 0 ? double.NaN : 32;
+        grid.Height = secondLine.Length > 0 ? double.NaN : 32;
         grid.MinHeight = 32;
         for (var index = 0; index < values.Length; index++)
         {
-            if (index == 0 && name.Length > 0)
+            if (index == 0 && secondLine.Length > 0)
             {
                 var stack = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
                 stack.Children.Add(Cell(row.DisplayName, ThemeColors.Text));
-                var detail = Cell(name, ThemeColors.Muted);
+                var detail = Cell(secondLine, ThemeColors.Muted);
                 detail.FontSize = 11;
                 stack.Children.Add(detail);
                 Grid.SetColumn(stack, 0);

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Rallano;
 using Windows.System;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
