@@ -95,8 +95,8 @@ internal sealed class SourceControlPane : UserControl {
         Grid.SetRow(commitBox, 7);
         root.Children.Add(commitBox);
 
-         // Unforced checks only run while the pane is visible. CheckRemoteAsync still applies its
-         // own age limit on top of the timer interval.
+        // Unforced checks only run while the pane is visible. CheckRemoteAsync still applies its
+        // own age limit on top of the timer interval.
         _remoteTimer.Tick += (_, _) => { if (Visibility == Visibility.Visible) CheckRemoteAsync(force: false); };
         _remoteTimer.Start();
 
