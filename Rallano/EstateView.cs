@@ -247,7 +247,7 @@ sealed class EstateView : UserControl
         if (action.EndsWith("-release-set", StringComparison.Ordinal))
         {
             var selected = _releaseSets.Sets.FirstOrDefault(set => set.Id == _selectedReleaseId);
-            if (selected is not null) ids.AddRange(collection: selected.ProjectIds);
+            if (selected is not null) ids.AddRange(selected.ProjectIds);
             scope = "selected";
         }
         else

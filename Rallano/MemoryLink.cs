@@ -33,5 +33,4 @@ internal static class MemoryLink
     };
 }
 
-
 internal enum MemoryLinkState { Offline, Online, Error }
